@@ -99,10 +99,10 @@ public partial class KrokNastaveni : UserControl
             // každý seznam (číselné řady…) se čte jen jednou,
             // i když ho používá několik polí
             var seznamy = new Dictionary<ZdrojSeznamu, VysledekSeznamu>();
-            // Distinct, so a list source used by several fields is loaded once; ZdrojSeznamu.Zadna
+            // Distinct, so a list source used by several fields is loaded once; ZdrojSeznamu.Zadny
             // means the field has no list and is skipped.
             foreach (var zdroj in katalog.Polozky.Select(p => p.Zdroj).Distinct())
-                if (zdroj != ZdrojSeznamu.Zadna)
+                if (zdroj != ZdrojSeznamu.Zadny)
                     seznamy[zdroj] = await spojeni.NacistSeznamAsync(zdroj);
 
             if (seznamy.TryGetValue(ZdrojSeznamu.CiselneRady, out var rady))
@@ -569,7 +569,7 @@ public partial class KrokNastaveni : UserControl
     private Control Radek(DefiniceParametru definice, IReadOnlyDictionary<string, string> hodnoty,
                           IReadOnlyDictionary<ZdrojSeznamu, VysledekSeznamu> seznamy)
     {
-        if (definice.Typ is TypHodnoty.Certifikat or TypHodnoty.Soukromy)
+        if (definice.Typ is TypHodnoty.Certifikat or TypHodnoty.Tajemstvi)
             return ZCertifikatu(definice, hodnoty);
 
         // EIC is shown read-only and never becomes an editable field; Odeslat always writes it

@@ -154,7 +154,7 @@ public partial class KrokPripojeni : UserControl
         if (!vysledek.Naslo)
         {
             _zapisnik.Varovani("prostředí", $"Lanrivan nenalezen ({vysledek.Duvod}).");
-            TextHledani.Text = vysledek.Duvod == DuvodNenalezeni.JenLanrivan3
+            TextHledani.Text = vysledek.Duvod == DuvodNenalezeni.StaraVerze
                 ? "Na tomto počítači je jen Lanrivan 3."
                 : "Lanrivan se na tomto počítači nepodařilo najít.";
             TextHledaniDetail.Text = Poradit(vysledek);
@@ -203,13 +203,13 @@ public partial class KrokPripojeni : UserControl
 
     private static string Poradit(VysledekHledani v) => v.Duvod switch
     {
-        DuvodNenalezeni.JenLanrivan3 =>
+        DuvodNenalezeni.StaraVerze =>
             "Našel se jen Lanrivan 3, který elektronickou evidenci tržeb 2.0 nepodporuje. " +
             "Nastavit ji jde až v Septimu 4; obraťte se prosím na podporu. " +
             "Nalezeno v: " + v.Podrobnost,
         DuvodNenalezeni.IniBezProvozu =>
             "Manazer.ini se našel, ale není v něm žádný provoz. Soubor: " + v.Podrobnost,
-        DuvodNenalezeni.IniNenalezen =>
+        DuvodNenalezeni.ChybiIni =>
             "Složka se Septimem se našla, ale není v ní Manazer.ini se seznamem provozů. " +
             "Hledáno v: " + v.Podrobnost,
         _ =>

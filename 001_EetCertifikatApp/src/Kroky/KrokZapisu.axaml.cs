@@ -104,7 +104,7 @@ public partial class KrokZapisu : UserControl
         var ikona = nalez.Zavaznost switch
         {
             Zavaznost.Ok => "✅",
-            Zavaznost.Upozorneni => "⚠\uFE0F",
+            Zavaznost.Varovani => "⚠\uFE0F",
             _ => "❌",
         };
         var radek = new StackPanel { Spacing = 1 };
@@ -115,7 +115,7 @@ public partial class KrokZapisu : UserControl
             Foreground = nalez.Zavaznost switch
             {
                 Zavaznost.Ok => Zeleny,
-                Zavaznost.Upozorneni => Oranzovy,
+                Zavaznost.Varovani => Oranzovy,
                 _ => Brush("#b3261e"),
             },
         });
@@ -181,8 +181,8 @@ public partial class KrokZapisu : UserControl
             Foreground = Brush(z.Uroven switch
             {
                 UrovenZpravy.Chyba => "#b3261e",
-                UrovenZpravy.Upozorneni => "#8a5a00",
-                UrovenZpravy.Ok => "#1b6b34",
+                UrovenZpravy.Varovani => "#8a5a00",
+                UrovenZpravy.Uspech => "#1b6b34",
                 _ => "#30363d",
             }),
         });

@@ -66,7 +66,7 @@ public sealed class PluginNastaveni
         var strana = new StackPanel { Spacing = 4 };
         strana.Children.Add(new SelectableTextBlock { Text = "Konsolidovaná databáze odesílá za všechny", FontWeight = FontWeight.SemiBold });
         // The warning is logged each time Prvky is enumerated, not once per load.
-        if (_konfigurace.Strana == StranaOdesilani.Origin)
+        if (_konfigurace.Strana == StranaOdesilani.Puvodni)
         {
             _zapisnik.Varovani("plugin", "v konfiguraci je sendingSide=origin, uložením se přepíše na consolidated");
             strana.Children.Add(new TextBlock

@@ -248,7 +248,7 @@ public sealed class PoleParametru
             return pole;
         }
 
-        if (definice.Typ == TypHodnoty.Ano)
+        if (definice.Typ == TypHodnoty.AnoNe)
         {
             // "1", "true" and "t" are read as checked, but only "1" or "0" is written back. A
             // stored "true" therefore counts as changed even if untouched.
@@ -275,7 +275,7 @@ public sealed class PoleParametru
         var textPole = new TextBox
         {
             Text = hodnota ?? "",
-            Watermark = definice.NapovedaKTvaru ?? (definice.Typ == TypHodnoty.Cislo ? "číslo" : "")
+            Watermark = definice.NapovedaKTvaru ?? (definice.Typ == TypHodnoty.CeleCislo ? "číslo" : "")
         };
         // The null-conditional call ignores any TextChanged that fires before psane is assigned.
         PoleParametru? psane = null;

@@ -1,4 +1,3 @@
-using EetCertifikat.Core.Diagnostika;
 using Npgsql;
 
 namespace EetCertifikat.Core.Databaze;

@@ -173,12 +173,12 @@ public static class ZkusebniOdeslani
         if (dok.SelectSingleNode("//eet:Odpoved/eet:Potvrzeni", ns) is System.Xml.XmlElement pot)
         {
             return new VysledekZkousky(
-                Ok: true,
-                Fik: Prazdne(pot.GetAttribute("pok")),
-                Chyba: null,
-                ChybaPopis: null,
+                Prijato: true,
+                Kod: Prazdne(pot.GetAttribute("fik")),
+                KodChyby: null,
+                TextChyby: null,
                 Varovani: varovani,
-                Test: pot.GetAttribute("test") == "true",
+                Neprodukcni: pot.GetAttribute("test") == "true",
                 null,
                 null);
         }
@@ -188,12 +188,12 @@ public static class ZkusebniOdeslani
             // code 0.
             var kodChyby = int.TryParse(cha.GetAttribute("kod"), out var kod) ? kod : (int?)null;
             return new VysledekZkousky(
-                Ok: kodChyby == 0,
-                Fik: null,
-                Chyba: kodChyby,
-                ChybaPopis: Prazdne(cha.InnerText),
+                Prijato: kodChyby == 0,
+                Kod: null,
+                KodChyby: kodChyby,
+                TextChyby: Prazdne(cha.InnerText),
                 Varovani: varovani,
-                Test: cha.GetAttribute("test") == "true",
+                Neprodukcni: cha.GetAttribute("test") == "true",
                 null,
                 null);
         }

@@ -1,5 +1,4 @@
 using System.Text.RegularExpressions;
-using EetCertifikat.Core.Firma;
 
 namespace EetCertifikat.Core.Nastaveni;
 

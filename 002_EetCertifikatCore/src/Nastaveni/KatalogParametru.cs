@@ -11,7 +11,7 @@ namespace EetCertifikat.Core.Nastaveni;
 /// Hodnoty tu nejsou vypsané ručně: načítají se z JSONu, co kopíruje vzorový
 /// konfigurační soubor Septimu.
 /// </summary>
-public sealed class KatalogParametru
+public sealed partial class KatalogParametru
 {
     /// <summary>Datum zahájení evidence v podobě, v jaké se ukazuje v textech.</summary>
     public const string DatumZahajeniText = "1. 1. 2027";

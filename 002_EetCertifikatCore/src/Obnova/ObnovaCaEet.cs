@@ -18,7 +18,7 @@ namespace EetCertifikat.Core.Obnova;
 ///     request/{reqId}/ack-download   → potvrzení převzetí
 ///     request/not-finished   → nedokončené žádosti
 /// </summary>
-public sealed class ObnovaCaEet : IDisposable
+public sealed partial class ObnovaCaEet : IDisposable
 {
     /// <summary>
     /// DNŮ do konce platnosti se spustí obnova.

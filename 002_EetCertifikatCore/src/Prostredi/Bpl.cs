@@ -8,4 +8,4 @@ public enum DuvodNenalezeni { NenalezenBpl, ChybiIni, IniBezProvozu, StaraVerze 
 /// <summary>
 /// Progress state of one Provoz during a run.
 /// </summary>
-public enum StavProvozu { Ceka, Probiha, Hotovo, Varovani, Chyba }
+public enum StavProvozu { Ceka, Probiha, Hotovo, Neuplny, Varovani, Chyba }
