@@ -13,8 +13,8 @@ namespace EetCertifikat.Core.Databaze;
 /// </summary>
 public sealed class ProvozSpojeni : IProvozSpojeni
 {
-    private const string KlicRadaFiskalni = "EETCZ\\IDENTCISELRADAFISKALUCTY";
-    private const string KlicRadaNefiskalni = "EETCZ\\IDENTCISELRADANEFISKALUCTY";
+    internal const string KlicRadaFiskalni = "EETCZ\\IDENTCISELRADAFISKALUCTY";
+    internal const string KlicRadaNefiskalni = "EETCZ\\IDENTCISELRADANEFISKALUCTY";
 
     private readonly LanrivanDb _db;
     private readonly ParametryEet _parametry;
@@ -275,33 +275,8 @@ public sealed class ProvozSpojeni : IProvozSpojeni
         }
 
         postup?.Report("Skládám nastavení k uložení");
-        zapis.Parametr("EETCZ\\CERTIFIKAT", cert.CertifikatPem, null);
-        zapis.Parametr("EETCZ\\PRIVATNIKLIC", cert.PrivatniKlicPem, null);
-        // Blank EIC, URL and unit ID are not written, which leaves any value already stored in the
-        // database untouched.
-        if (!string.IsNullOrWhiteSpace(cert.Eic))
-            zapis.Parametr("EETCZ\\EIC", cert.Eic, null);
-
-        if (!string.IsNullOrWhiteSpace(nastaveni?.Url))
-            zapis.Parametr("EETCZ\\URL", nastaveni!.Url.Trim(), null);
-
-        if (!string.IsNullOrWhiteSpace(nastaveni?.IdJednotky))
-            zapis.Parametr("EETCZ\\IDJEDNOTKY", nastaveni!.IdJednotky.Trim(), null);
-
-        foreach (var (klic, hodnota) in nastaveni?.Dalsi ?? new Dictionary<string, string?>())
-        {
-            var plny = ParametryEet.PlnyKlic(klic);
-            // URL and unit ID from Dalsi are skipped because the dedicated fields above take
-            // precedence. Without this skip, a blank extra entry could clear a value that was just
-            // set.
-            if (Stejne(plny, "EETCZ\\URL") || Stejne(plny, "EETCZ\\IDJEDNOTKY")
-                || barvaProRady.Contains(plny))
-                continue;
-
-            // A null extra value is written as an empty string, which clears that key, unlike the
-            // blank-skip for the dedicated fields.
-            zapis.Parametr(plny, hodnota ?? "", null);
-        }
+        foreach (var (klic, hodnota) in ParametryKZapisu(cert, nastaveni, barvaProRady))
+            zapis.Parametr(klic, hodnota, null);
 
         var konfigurace = KonfiguracePluginu.PolozkyPruvodce(nastaveni?.KonfiguracePluginu);
 
@@ -346,6 +321,42 @@ public sealed class ProvozSpojeni : IProvozSpojeni
 
         postup?.Report("Kontroluji, že se vše uložilo správně");
         return Zkontrolovat(stav, po, cert, nastaveni);
+    }
+
+    /// <summary>
+    /// Parametry, které průvodce zapisuje do globální sady, kromě klíčů, do kterých zapisuje
+    /// navržená číselná řada.
+    /// </summary>
+    internal static IEnumerable<(string Klic, string Hodnota)> ParametryKZapisu(
+        PokladniCertifikat cert, NastaveniEet? nastaveni, IReadOnlySet<string> barvaProRady)
+    {
+        yield return ("EETCZ\\CERTIFIKAT", cert.CertifikatPem);
+        yield return ("EETCZ\\PRIVATNIKLIC", cert.PrivatniKlicPem);
+        // Blank EIC, URL and unit ID are not written, which leaves any value already stored in the
+        // database untouched.
+        if (!string.IsNullOrWhiteSpace(cert.Eic))
+            yield return ("EETCZ\\EIC", cert.Eic);
+
+        if (!string.IsNullOrWhiteSpace(nastaveni?.Url))
+            yield return ("EETCZ\\URL", nastaveni!.Url.Trim());
+
+        if (!string.IsNullOrWhiteSpace(nastaveni?.IdJednotky))
+            yield return ("EETCZ\\IDJEDNOTKY", nastaveni!.IdJednotky.Trim());
+
+        foreach (var (klic, hodnota) in nastaveni?.Dalsi ?? new Dictionary<string, string?>())
+        {
+            var plny = ParametryEet.PlnyKlic(klic);
+            // URL and unit ID from Dalsi are skipped because the dedicated fields above take
+            // precedence. Without this skip, a blank extra entry could clear a value that was just
+            // set.
+            if (Stejne(plny, "EETCZ\\URL") || Stejne(plny, "EETCZ\\IDJEDNOTKY")
+                || barvaProRady.Contains(plny))
+                continue;
+
+            // A null extra value is written as an empty string, which clears that key, unlike the
+            // blank-skip for the dedicated fields.
+            yield return (plny, hodnota ?? "");
+        }
     }
 
     /// <summary>
