@@ -267,6 +267,25 @@ create function admin_lanrivan.P_SPZ_EET_STAV() returns jsonb language sql stabl
     'pripojeno', current_database())
 $$;
 
+-- Checks one input row (paramdefitem and masterid) and gives its definition and its set (the global one by default).
+create function admin_lanrivan.P_SPZ_EET_RADEK(a_RADEK jsonb, a_GLOB integer, out o_PADIID integer, out o_PARMID integer)
+language plpgsql as $$
+declare
+  v_klic text := a_RADEK ->> 'paramdefitem';
+begin
+  if v_klic is null or not (starts_with(upper(v_klic), 'EETCZ\') or starts_with(upper(v_klic), 'EETCZPOKL\')) then
+    raise exception 'Parametr „%“ nepatří k EET.', v_klic using hint = '97033';
+  end if;
+  select d.PADIID into o_PADIID from admin_lanrivan.P_PARAMDEF d where upper(d.KLIC) = upper(v_klic);
+  if o_PADIID is null then
+    raise exception 'Parametr „%“ není definován.', v_klic using hint = '97036';
+  end if;
+  o_PARMID := coalesce((a_RADEK ->> 'masterid')::integer, a_GLOB);
+  if not exists (select 1 from admin_lanrivan.P_PARAMETRY p where p.PARMID = o_PARMID) then
+    raise exception 'Sada parametrů % neexistuje.', o_PARMID using hint = '97037';
+  end if;
+end $$;
+
 create function admin_lanrivan.P_SPZ_EET_PARAM(a_VSTUPCONFIGAPP jsonb, a_TEXT text) returns jsonb language plpgsql as $$
 declare
   v_glob integer;
@@ -307,13 +326,7 @@ begin
   -- number series
   for v_e in select * from jsonb_array_elements(coalesce(a_VSTUPCONFIGAPP -> 'b_sequence', '[]')) loop
     v_klic := v_e ->> 'paramdefitem';
-    if v_klic is null or not (starts_with(upper(v_klic), 'EETCZ\') or starts_with(upper(v_klic), 'EETCZPOKL\')) then
-      raise exception 'Parametr „%“ nepatří k EET.', v_klic using hint = '97033';
-    end if;
-    select d.PADIID into v_padiid from admin_lanrivan.P_PARAMDEF d where upper(d.KLIC) = upper(v_klic);
-    if v_padiid is null then
-      raise exception 'Parametr „%“ není definován.', v_klic using hint = '97036';
-    end if;
+    select * into v_padiid, v_parmid from admin_lanrivan.P_SPZ_EET_RADEK(v_e, v_glob);
     if exists (select 1 from jsonb_array_elements(coalesce(a_VSTUPCONFIGAPP -> 'p_parametryitem', '[]')) p
                where upper(p ->> 'paramdefitem') = upper(v_klic)) then
       raise exception 'Parametr „%“ je zároveň mezi řadami i hodnotami.', v_klic using hint = '97039';
@@ -321,10 +334,6 @@ begin
     if coalesce(v_e ->> 'name', '') = '' or (v_e ->> 'firstnr')::integer > (v_e ->> 'maxnr')::integer
        or (v_e ->> 'digits')::integer < 1 then
       raise exception 'Neplatná číselná řada pro parametr „%“.', v_klic using hint = '97038';
-    end if;
-    v_parmid := (v_e ->> 'masterid')::integer;
-    if v_parmid is not null and not exists (select 1 from admin_lanrivan.P_PARAMETRY p where p.PARMID = v_parmid) then
-      raise exception 'Sada parametrů % neexistuje.', v_parmid using hint = '97037';
     end if;
     v_n := 1;
     loop
@@ -337,32 +346,22 @@ begin
     insert into admin_base.B_SEQUENCE (KEY, NAME, DESCRIPTION, FIRSTNR, MAXNR, DIGITS)
     values (v_key, v_name, v_e ->> 'description', (v_e ->> 'firstnr')::integer, (v_e ->> 'maxnr')::integer,
             (v_e ->> 'digits')::integer);
-    insert into admin_lanrivan.P_PARAMETRYITEM (PARMID, PADIID, HODNOTA) values (coalesce(v_parmid, v_glob), v_padiid, v_key)
+    insert into admin_lanrivan.P_PARAMETRYITEM (PARMID, PADIID, HODNOTA) values (v_parmid, v_padiid, v_key)
     on conflict (PARMID, PADIID) do update set HODNOTA = excluded.HODNOTA;
   end loop;
 
   -- parameter values
   for v_e in select * from jsonb_array_elements(coalesce(a_VSTUPCONFIGAPP -> 'p_parametryitem', '[]')) loop
     v_klic := v_e ->> 'paramdefitem';
-    if v_klic is null or not (starts_with(upper(v_klic), 'EETCZ\') or starts_with(upper(v_klic), 'EETCZPOKL\')) then
-      raise exception 'Parametr „%“ nepatří k EET.', v_klic using hint = '97033';
-    end if;
-    select d.PADIID into v_padiid from admin_lanrivan.P_PARAMDEF d where upper(d.KLIC) = upper(v_klic);
-    if v_padiid is null then
-      raise exception 'Parametr „%“ není definován.', v_klic using hint = '97036';
-    end if;
-    v_parmid := (v_e ->> 'masterid')::integer;
-    if v_parmid is not null and not exists (select 1 from admin_lanrivan.P_PARAMETRY p where p.PARMID = v_parmid) then
-      raise exception 'Sada parametrů % neexistuje.', v_parmid using hint = '97037';
-    end if;
+    select * into v_padiid, v_parmid from admin_lanrivan.P_SPZ_EET_RADEK(v_e, v_glob);
     if jsonb_typeof(v_e -> 'value') is distinct from 'string' then
       raise exception 'Hodnota parametru „%“ musí být text.', v_klic using hint = '97038';
     end if;
     if v_e ->> 'value' = '' then
-      delete from admin_lanrivan.P_PARAMETRYITEM i where i.PARMID = coalesce(v_parmid, v_glob) and i.PADIID = v_padiid;
+      delete from admin_lanrivan.P_PARAMETRYITEM i where i.PARMID = v_parmid and i.PADIID = v_padiid;
     else
       insert into admin_lanrivan.P_PARAMETRYITEM (PARMID, PADIID, HODNOTA)
-      values (coalesce(v_parmid, v_glob), v_padiid, v_e ->> 'value')
+      values (v_parmid, v_padiid, v_e ->> 'value')
       on conflict (PARMID, PADIID) do update set HODNOTA = excluded.HODNOTA;
     end if;
   end loop;
