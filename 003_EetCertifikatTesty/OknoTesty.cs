@@ -31,12 +31,14 @@ public class OknoTesty
         var pripojeni = Assert.IsType<KrokPripojeni>(Assert.Single(obsah.Children));
         Assert.Equal("Připojení k Septimu", okno.FindControl<TextBlock>("PodnadpisKroku")!.Text);
         var provozy = pripojeni.FindControl<StackPanel>("PanelProvozu")!;
-        for (var i = 0; i < 250 && !provozy.IsVisible; i++)
+        var hledani = pripojeni.FindControl<TextBlock>("TextHledani")!;
+        for (var i = 0; i < 250 && (!provozy.IsVisible || hledani.Text!.Contains("hledám dál")); i++)
         {
             Thread.Sleep(20);
             Dispatcher.UIThread.RunJobs();
         }
         Assert.True(provozy.IsVisible);
         Assert.Equal("Vyberte provoz (2 k dispozici):", pripojeni.FindControl<TextBlock>("NadpisProvozu")!.Text);
+        Assert.Equal("Lanrivan: " + Pomocnici.StubInstalace, hledani.Text);
     }
 }

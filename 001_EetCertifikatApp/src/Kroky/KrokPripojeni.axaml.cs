@@ -95,11 +95,14 @@ public partial class KrokPripojeni : UserControl
                 });
             }, ruseni.Token));
 
-        // A search that was superseded while awaiting must not overwrite the state the newer
-        // search has built.
-        if (ruseni.IsCancellationRequested)
-            return;
-        Dohledano(vysledek);
+        // Posted behind the callbacks the search has already posted, so the final result is
+        // applied last. A search that was superseded meanwhile must not overwrite the state the
+        // newer search has built.
+        Dispatcher.UIThread.Post(() =>
+        {
+            if (!ruseni.IsCancellationRequested)
+                Dohledano(vysledek);
+        });
     }
 
     /// <summary>
@@ -145,9 +148,9 @@ public partial class KrokPripojeni : UserControl
     }
 
     /// <summary>
-    /// Runs once per search after it finishes. With one installation, the one from live callbacks
-    /// is normally already applied. If it is the same object, the reference check skips re-applying
-    /// it and the user's input is kept.
+    /// Runs once per search after it finishes, after its live callbacks. With one installation,
+    /// the one from live callbacks is already applied. If it is the same object, the reference
+    /// check skips re-applying it and the user's input is kept.
     /// </summary>
     private void Dohledano(VysledekHledani vysledek)
     {
