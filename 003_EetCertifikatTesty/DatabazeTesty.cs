@@ -161,6 +161,29 @@ public class DatabazeTesty
     }
 
     [Fact]
+    public async Task SelhanyZapisDoTabulekRekneKtereNoveRadyZustaly()
+    {
+        await using var db = await DocasnaDatabaze.ZAsync(DocasnaDatabaze.BezFunkce);
+        await db.SqlAsync("""
+            create function admin_lanrivan.ODMITNOUT() returns trigger language plpgsql as $$
+            begin raise exception 'zápis odmítnut'; end $$;
+            create trigger ODMITNOUT before insert on admin_lanrivan.P_PARAMETRYITEM
+              for each row execute function admin_lanrivan.ODMITNOUT();
+            """);
+        await using var spojeni = await PrihlasitAsync(db);
+        using var cert = PokladniCertifikat.Otevrit(Pomocnici.Pkcs12("heslo"), "heslo");
+
+        var vysledek = await spojeni.NahratAsync(cert,
+            new NastaveniEet(Playground, "1", NoveRady: [new NavrzenaRada("UCTY", "Účty", true)]));
+
+        Assert.False(vysledek.Uspech);
+        Assert.Equal("zápis odmítnut", vysledek.Chyba);
+        Assert.Equal("Nastavení se neuložilo. V databázi zůstaly jen nově založené číselné řady: " +
+                     "„EET 2.0 – fiskalizované účty 2“ (FISSEQ2).", vysledek.CoSTim);
+        Assert.Equal(1L, await db.SqlAsync("select count(*) from admin_base.B_SEQUENCE where KEY = 'FISSEQ2'"));
+    }
+
+    [Fact]
     public async Task ZalozeniRadyNaObsazenemKliciVezmeDalsiVolny()
     {
         await using var db = await DocasnaDatabaze.ZAsync(DocasnaDatabaze.BezFunkce);

@@ -1,6 +1,6 @@
 #!/usr/bin/env bash
-# Stand-in for the POS system's database (stubs/: a playground-like cash-register certificate),
-# for trying and testing the wizard; not the real product.
+# Stand-in for the portal's cash-register certificate (a playground-like .p12 with its password),
+# for trying the wizard and the example; not a real certificate.
 # Usage: certifikat-playground.sh [EIC (default CZ00000019)] [folder (default .)]
 set -euo pipefail
 EIC="${1:-CZ00000019}"

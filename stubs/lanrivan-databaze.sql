@@ -25,11 +25,9 @@ select j, crypt(j, gen_salt('bf')) from unnest(array['spravce', 'cisnik', 'ucetn
 insert into admin_base.PRAVO values
   ('spravce', 'SEPTIMAPP', 'FIN\TRZBYSELALL'),
   ('spravce', 'SEPTIMAPP', 'PENIZE\TRASAPENEZVIEW'),
-  ('spravce', 'SEPTIMAPP', 'RECEPT\RECEPTVIEW'),
   ('spravce', 'SEPTIMAPP', 'ZAKLPARSYS\SKUPINAVIEW'),
   ('spravce', 'BASE', 'BASEPERM\SEQUENCEEDT'),
   ('cisnik', 'SEPTIMAPP', 'PENIZE\TRASAPENEZVIEW'),
-  ('cisnik', 'SEPTIMAPP', 'RECEPT\RECEPTVIEW'),
   ('cisnik', 'SEPTIMAPP', 'ZAKLPARSYS\SKUPINAVIEW'),
   ('cisnik', 'BASE', 'BASEPERM\SEQUENCEEDT'),
   ('ucetni', 'SEPTIMAPP', 'FIN\TRZBYSELALL'),
@@ -84,7 +82,7 @@ $$;
 create table admin_config.C_DATABASE (
   DBFLID serial primary key, KEY text, NAME text not null, DBNAME text not null, DBTYPE text not null, ACTIVE boolean);
 create view admin_config.C_DATABASE_Replication_V as
-  select DBFLID, KEY, NAME, DBNAME, DBTYPE, ACTIVE from admin_config.C_DATABASE;
+  select DBNAME, DBTYPE, ACTIVE from admin_config.C_DATABASE;
 insert into admin_config.C_DATABASE (KEY, NAME, DBNAME, DBTYPE, ACTIVE) values
   ('CD', 'Centrála', current_database(), 'CD', true),
   ('RD1', 'Pobočka', 'lanrivan_pobocka', 'RD', true);
@@ -92,18 +90,13 @@ insert into admin_config.C_DATABASE (KEY, NAME, DBNAME, DBTYPE, ACTIVE) values
 -- Lists --------------------------------------------------------------------
 
 create table admin_lanrivan.TRASAPENEZ (ID serial primary key, KLIC text unique not null, NAZEV text, AKTIVNI boolean);
-create view admin_lanrivan.TRASAPENEZ_V as select ID, KLIC, NAZEV, AKTIVNI from admin_lanrivan.TRASAPENEZ;
+create view admin_lanrivan.TRASAPENEZ_V as select KLIC, NAZEV, AKTIVNI from admin_lanrivan.TRASAPENEZ;
 insert into admin_lanrivan.TRASAPENEZ (KLIC, NAZEV, AKTIVNI) values
   ('HOT', 'Hotovost', true), ('KARTA', 'Platební karta', true), ('STRAV', 'Stravenky', true),
   ('POUKAZ', 'Dárkový poukaz', true), ('ZALOHA', 'Záloha', false);
 
-create table admin_lanrivan.RECEPT (ID serial primary key, KLIC text unique not null, NAZEV text, AKTIVNI boolean);
-create view admin_lanrivan.RECEPT_V as select ID, KLIC, NAZEV, AKTIVNI from admin_lanrivan.RECEPT;
-insert into admin_lanrivan.RECEPT (KLIC, NAZEV, AKTIVNI) values
-  ('POLEVKA', 'Polévka dne', true), ('GULAS', 'Hovězí guláš', true), ('LIMO', 'Domácí limonáda', false);
-
 create table admin_lanrivan.SKUPINA (ID serial primary key, KLIC text unique not null, NAZEV text, ZAKAZNIK boolean not null);
-create view admin_lanrivan.SKUPINA_V as select ID, KLIC, NAZEV, ZAKAZNIK from admin_lanrivan.SKUPINA;
+create view admin_lanrivan.SKUPINA_V as select KLIC, NAZEV, ZAKAZNIK from admin_lanrivan.SKUPINA;
 insert into admin_lanrivan.SKUPINA (KLIC, NAZEV, ZAKAZNIK) values
   ('STALI', 'Stálí zákazníci', true), ('FIRMY', 'Firemní zákazníci', true), ('DODAV', 'Dodavatelé', false);
 
@@ -115,7 +108,7 @@ create table admin_base.B_SEQUENCE (
   ANNOTATION text, AUTOROTATE boolean not null default false,
   DBFLID integer references admin_config.C_DATABASE, LIMITTABLES text[]);
 create view admin_base.B_SEQUENCE_V as
-  select ID, KEY, NAME, DESCRIPTION, FIRSTNR, MAXNR, DIGITS, DBFLID, LIMITTABLES as _LIMITTABLES from admin_base.B_SEQUENCE;
+  select KEY, NAME, LIMITTABLES as _LIMITTABLES from admin_base.B_SEQUENCE;
 insert into admin_base.B_SEQUENCE (KEY, NAME, FIRSTNR, MAXNR, DIGITS, LIMITTABLES) values
   ('UCTY', 'Účty', 1, 999999, 6, null),
   ('FAKTURY', 'Faktury', 1, 99999, 5, array['SEPTIMAPP\FAKTURA']);
@@ -151,38 +144,21 @@ create table admin_lanrivan.P_PARAMDEF (
   PADIID serial primary key,
   KLIC text unique not null,  -- full key, e.g. EETCZ\URL
   SEKCE text not null,        -- EETCZ or EETCZPOKL
-  KLIC2 text not null,        -- URL
-  NAZEV text, VYCHOZI text, RAZENI text);
-insert into admin_lanrivan.P_PARAMDEF (KLIC, SEKCE, KLIC2, NAZEV, RAZENI)
-select s || '\' || k, s, k, n, lpad((10 * o)::text, 3, '0')
+  KLIC2 text not null);       -- URL
+insert into admin_lanrivan.P_PARAMDEF (KLIC, SEKCE, KLIC2)
+select s || '\' || k, s, k
 from (values
-  ('EETCZ', 'CERTIFIKAT', 'Certifikát', 1),
-  ('EETCZ', 'PRIVATNIKLIC', 'Privátní klíč', 2),
-  ('EETCZ', 'EIC', 'DIČ poplatníka', 3),
-  ('EETCZ', 'URL', 'Adresa služby EET', 4),
-  ('EETCZ', 'IDJEDNOTKY', 'Označení provozovny', 5),
-  ('EETCZ', 'STAV', 'Stav evidence', 6),
-  ('EETCZ', 'PLATBAKONTO', 'Evidovat platby na konto', 7),
-  ('EETCZ', 'SKUPZAKPLATBAKONTO', 'Skupina zákazníků pro platby na konto', 8),
-  ('EETCZ', 'NEEVIDTRASYPENEZ', 'Neevidované trasy peněz', 9),
-  ('EETCZ', 'TRASYPENEZNASLCERPANI', 'Trasy peněz s následným čerpáním', 10),
-  ('EETCZ', 'RECEPTNASLCERPANI', 'Recepty s následným čerpáním', 11),
-  ('EETCZ', 'IDENTCISELRADAFISKALUCTY', 'Číselná řada fiskálních účtů', 12),
-  ('EETCZ', 'IDENTCISELRADANEFISKALUCTY', 'Číselná řada nefiskálních účtů', 13),
-  ('EETCZ', 'UCTYVEN', 'Účty ven', 14),
-  ('EETCZ', 'POVERENIVICEPOPL', 'Pověření více poplatníků', 15),
-  ('EETCZ', 'EICPOVERUJICIHO', 'DIČ pověřujícího poplatníka', 16),
-  ('EETCZ', 'INTERVALODESILANIDATNAPOZADI', 'Interval odesílání na pozadí (min)', 17),
-  ('EETCZ', 'LIMITUPOZORNENINEODESLANADATA', 'Limit upozornění na neodeslaná data', 18),
-  ('EETCZPOKL', 'CERTIFIKAT', 'Certifikát pokladny', 1),
-  ('EETCZPOKL', 'PRIVATNIKLIC', 'Privátní klíč pokladny', 2),
-  ('EETCZPOKL', 'IDPOKLADNY', 'Označení pokladny', 3)) v(s, k, n, o)
-order by s, o;
+  ('EETCZ', 'CERTIFIKAT'), ('EETCZ', 'PRIVATNIKLIC'), ('EETCZ', 'EIC'), ('EETCZ', 'URL'), ('EETCZ', 'IDJEDNOTKY'),
+  ('EETCZ', 'STAV'), ('EETCZ', 'PLATBAKONTO'), ('EETCZ', 'SKUPZAKPLATBAKONTO'), ('EETCZ', 'NEEVIDTRASYPENEZ'),
+  ('EETCZ', 'TRASYPENEZNASLCERPANI'), ('EETCZ', 'RECEPTNASLCERPANI'), ('EETCZ', 'IDENTCISELRADAFISKALUCTY'),
+  ('EETCZ', 'IDENTCISELRADANEFISKALUCTY'), ('EETCZ', 'UCTYVEN'), ('EETCZ', 'POVERENIVICEPOPL'), ('EETCZ', 'EICPOVERUJICIHO'),
+  ('EETCZ', 'INTERVALODESILANIDATNAPOZADI'), ('EETCZ', 'LIMITUPOZORNENINEODESLANADATA'),
+  ('EETCZPOKL', 'CERTIFIKAT'), ('EETCZPOKL', 'PRIVATNIKLIC')) v(s, k);
 
 create table admin_lanrivan.P_PARAMETRY (
   PARMID serial primary key, NAZEV text not null, GLOBALNI boolean not null, ACTIVE boolean not null default true);
 create view admin_lanrivan.P_GLOBPARAMS as
-  select PARMID, NAZEV, ACTIVE from admin_lanrivan.P_PARAMETRY where GLOBALNI;
+  select PARMID, ACTIVE from admin_lanrivan.P_PARAMETRY where GLOBALNI;
 insert into admin_lanrivan.P_PARAMETRY (PARMID, NAZEV, GLOBALNI, ACTIVE) values
   (1, 'Globální parametry', true, true),
   (2, 'Pokladna 1 – bar', false, true),
@@ -231,9 +207,6 @@ join admin_lanrivan.P_PARAMDEF d on d.KLIC = v.k;
 
 create table admin_base.B_PLUGINACTIVE (PLUGIN text primary key, ACTIVATED boolean not null, CONFIG jsonb);
 insert into admin_base.B_PLUGINACTIVE values ('EETCZ', false, '{"includeTips": false, "clientApp": "Kasa 4.2"}');
-
-create table admin_lanrivan.P_SPZ_EET_LOG (
-  ID serial primary key, KDY timestamptz default now(), JMENO text, TEXT text, VSTUP jsonb);
 
 -- The configuration function -----------------------------------------------
 
@@ -386,7 +359,5 @@ begin
     where b.PLUGIN = 'EETCZ';
   end if;
 
-  insert into admin_lanrivan.P_SPZ_EET_LOG (JMENO, TEXT, VSTUP)
-  values (nullif(current_setting('lanrivan.uzivatel', true), ''), a_TEXT, a_VSTUPCONFIGAPP);
   return admin_lanrivan.P_SPZ_EET_STAV();
 end $$;

@@ -86,6 +86,7 @@ public sealed class ParametryEet
         // one, and a failed statement would abort a transaction.
         var zapis = new List<(string Klic, string Hodnota)>();
         var barvaProRady = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var zalozene = new List<string>();
         foreach (var navrzena in nastaveni?.NoveRady ?? [])
         {
             postup?.Report("Zakládám číselnou řadu " + navrzena.Nazev);
@@ -94,6 +95,7 @@ public sealed class ParametryEet
                 return new VysledekZapisu(false, zalozeni.Chyba, zalozeni.CoSTim);
             var klic = navrzena.Fiskalni ? ProvozSpojeni.KlicRadaFiskalni : ProvozSpojeni.KlicRadaNefiskalni;
             barvaProRady.Add(klic);
+            zalozene.Add($"„{zalozeni.Rada.Nazev}“ ({zalozeni.Rada.Klic})");
             zapis.Add((klic, zalozeni.Rada.Klic));
         }
         zapis.AddRange(ProvozSpojeni.ParametryKZapisu(cert, nastaveni, barvaProRady));
@@ -125,7 +127,10 @@ public sealed class ParametryEet
         catch (PostgresException ex)
         {
             _db.Zapisnik.Chyba("parametry", $"zápis selhal ({ex.SqlState}): {ex.MessageText}", ex);
-            return new VysledekZapisu(false, ex.MessageText, "Nic se neuložilo, databáze zůstala beze změny.");
+            // The series were created outside the transaction, so they stay after a rollback.
+            return new VysledekZapisu(false, ex.MessageText, zalozene.Count == 0
+                ? "Nic se neuložilo, databáze zůstala beze změny."
+                : "Nastavení se neuložilo. V databázi zůstaly jen nově založené číselné řady: " + string.Join(", ", zalozene) + ".");
         }
 
         postup?.Report("Kontroluji, že se vše uložilo správně");
