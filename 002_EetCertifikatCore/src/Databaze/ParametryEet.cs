@@ -33,17 +33,12 @@ public sealed class ParametryEet
     /// <summary>Smí přihlášený uživatel nastavit EET a je kam ho uložit?</summary>
     public async Task<VysledekOpravneni> OveritPripravenostAsync(CancellationToken ct = default)
     {
-        await using (var cmd = new NpgsqlCommand("select admin_lanrivan.V_CHECKPerm(@app, @pravo, -1)", _db.Spojeni))
+        if (!await new SeznamyProVyber(_db).MaPravoAsync("SEPTIMAPP", "FIN\\TRZBYSELALL", ct))
         {
-            cmd.Parameters.AddWithValue("app", "SEPTIMAPP");
-            cmd.Parameters.AddWithValue("pravo", "FIN\\TRZBYSELALL");
-            if (await cmd.ExecuteScalarAsync(ct) is not true)
-            {
-                _db.Zapisnik.Varovani("oprávnění", "chybí oprávnění SEPTIMAPP\\FIN\\TRZBYSELALL");
-                return new VysledekOpravneni(false,
-                    "Tento účet nemá oprávnění „Zobrazovat tržby neomezenou dobu zpět“.",
-                    "Bez něj EET 2.0 nastavit nejde. Přihlaste se prosím účtem, který ho má – typicky tím, kterým v Manažeru nastavujete ceny a uživatele.");
-            }
+            _db.Zapisnik.Varovani("oprávnění", "chybí oprávnění SEPTIMAPP\\FIN\\TRZBYSELALL");
+            return new VysledekOpravneni(false,
+                "Tento účet nemá oprávnění „Zobrazovat tržby neomezenou dobu zpět“.",
+                "Bez něj EET 2.0 nastavit nejde. Přihlaste se prosím účtem, který ho má – typicky tím, kterým v Manažeru nastavujete ceny a uživatele.");
         }
 
         if (await ZjistitGlobalniParmidAsync(ct) is null)

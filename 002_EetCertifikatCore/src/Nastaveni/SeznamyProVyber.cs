@@ -139,7 +139,7 @@ public sealed class SeznamyProVyber
         }
     }
 
-    private async Task<bool> MaPravoAsync(string aplikace, string pravo, CancellationToken ct)
+    internal async Task<bool> MaPravoAsync(string aplikace, string pravo, CancellationToken ct)
     {
         await using var cmd = new NpgsqlCommand(
             "select admin_lanrivan.V_CHECKPerm(@app, @pravo, -1)", _db.Spojeni);
