@@ -1,5 +1,6 @@
 // Stand-in for the CA EET (the certification authority's API for follow-up certificates), for the
 // example in priklad/; not the real authority. It issues certificates with its own CA made at start.
+using System.Buffers.Text;
 using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -74,17 +75,16 @@ public sealed class NahradaCaEet : HttpMessageHandler
             return null;
         try
         {
-            using var hlavicka = JsonDocument.Parse(Base64Url(casti[0]));
-            using var telo = JsonDocument.Parse(Base64Url(casti[1]));
+            using var hlavicka = JsonDocument.Parse(Base64Url.DecodeFromChars(casti[0]));
+            using var telo = JsonDocument.Parse(Base64Url.DecodeFromChars(casti[1]));
             if (hlavicka.RootElement.GetProperty("alg").GetString() != "RS256"
                 || telo.RootElement.GetProperty("exp").GetInt64() <= DateTimeOffset.UtcNow.ToUnixTimeSeconds())
                 return null;
             var otisk = hlavicka.RootElement.GetProperty("x5t#S256").GetString();
-            var cert = _vydane.FirstOrDefault(c =>
-                Convert.ToBase64String(SHA256.HashData(c.RawData)).TrimEnd('=').Replace('+', '-').Replace('/', '_') == otisk);
+            var cert = _vydane.FirstOrDefault(c => Base64Url.EncodeToString(SHA256.HashData(c.RawData)) == otisk);
             using var klic = cert?.GetRSAPublicKey();
             return klic is not null && klic.VerifyData(Encoding.ASCII.GetBytes(casti[0] + "." + casti[1]),
-                Base64Url(casti[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                Base64Url.DecodeFromChars(casti[2]), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
                 ? cert
                 : null;
         }
@@ -157,9 +157,6 @@ public sealed class NahradaCaEet : HttpMessageHandler
         using var autorita = X509CertificateLoader.LoadCertificate(_autorita.RawData);
         return new X509Certificate2Collection { sKlicem, autorita }.Export(X509ContentType.Pkcs12, heslo)!;
     }
-
-    private static byte[] Base64Url(string s) =>
-        Convert.FromBase64String(s.Replace('-', '+').Replace('_', '/').PadRight(s.Length + (4 - s.Length % 4) % 4, '='));
 
     private static HttpResponseMessage Odpoved(HttpStatusCode stav, object telo) =>
         new(stav) { Content = new StringContent(JsonSerializer.Serialize(telo), Encoding.UTF8, "application/json") };
