@@ -111,7 +111,7 @@ public class DatabazeTesty
         var fronta = new FrontaZprav();
         var zpravy = new List<string>();
         fronta.Pribyla += z => { lock (zpravy) zpravy.Add(z.ProUzivatele); };
-        var nastaveni = new NastaveniEet(Playground, null, new Dictionary<string, string> { ["PLATBAKONTO"] = "2" },
+        var nastaveni = new NastaveniEet(Playground, null, new Dictionary<string, string> { ["PLATBAKONTO"] = "2", ["URL"] = "" },
             """{"includeTips": true, "sendingSide": "consolidated"}""", [new NavrzenaRada("UCTY", "Účty", true)]);
 
         var zapsano = await new Pruvodce(fronta).ZpracovatProvozAsync(provoz, new PrihlaseniKProvozu("spravce", "spravce"),

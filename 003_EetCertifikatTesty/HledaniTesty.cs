@@ -1,3 +1,4 @@
+using EetCertifikat.Core.Databaze;
 using EetCertifikat.Core.Prostredi;
 
 namespace EetCertifikat.Testy;
@@ -49,14 +50,17 @@ public class HledaniTesty
         var ini = Path.Combine(slozka, "Manazer.ini");
         // Windows-1250 without BOM, as older installations write it.
         System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-        File.WriteAllText(ini, "[Kuchyň]\r\nTitle=\r\nAppName=Kasa\r\n[Kuchyň.DB]\r\nhost=db\r\nport=5433\r\n" +
+        File.WriteAllText(ini, "[Kuchyň]\r\nTitle=\r\nAppName=Kasa\r\n[Kuchyň.DB]\r\nhost=db\r\nport=5433\r\npassword=taj'ne\r\nsslmode=verify-full\r\n" +
             "[Kuchyň.INIT.Kasa]\r\nKlient=KUCH\r\n[INIT.Kasa]\r\nKlient=OBECNY\r\n", System.Text.Encoding.GetEncoding(1250));
 
         var provoz = Assert.Single(ManazerIni.NacistProvozy(ini));
 
         Assert.Equal("Kuchyň", provoz.Sekce);
         Assert.Equal("Kasa", provoz.Nazev);
-        Assert.Equal("host=db;port=5433", provoz.ConnectionString);
+        Assert.Equal("host=db;port=5433;password=taj'ne;sslmode=verify-full", provoz.ConnectionString);
+        Assert.Equal("host=db port=5433 password=***** sslmode=verify-full", provoz.ConnectionStringProZobrazeni);
+        var npgsql = new Npgsql.NpgsqlConnectionStringBuilder(LanrivanDb.PrevestConnectionString(provoz.ConnectionString));
+        Assert.Equal(("db", 5433, "taj'ne", Npgsql.SslMode.VerifyFull), (npgsql.Host, npgsql.Port, npgsql.Password, npgsql.SslMode));
         Assert.Equal("KUCH", provoz.KlientAppKlic);
     }
 }

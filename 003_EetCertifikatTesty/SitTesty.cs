@@ -74,15 +74,17 @@ public class SitTesty
     {
         using var stavajici = PokladniCertifikat.Otevrit(Pomocnici.Pkcs12("h", konec: 10), "h");
         var novy = Convert.ToBase64String(Pomocnici.Pkcs12("nove-heslo", konec: 730));
+        var potvrzeni = HttpStatusCode.OK;
         var prenos = new Prenos((zadost, _) => zadost.RequestUri!.AbsolutePath switch
         {
             "/api/request/renew" => Odpoved("""{"reqId": "r1"}"""),
             "/api/request/r1/status" => Odpoved("""{"reqId": "r1", "state": "ISSUED"}"""),
             "/api/request/r1/claim-download" => Odpoved($$"""{"pkcs12": "{{novy}}", "password": "nove-heslo"}"""),
-            "/api/request/r1/ack-download" => Odpoved("{}"),
+            "/api/request/r1/ack-download" => Odpoved("{}", potvrzeni),
             _ => Odpoved("", HttpStatusCode.NotFound),
         });
-        using var obnova = new ObnovaCaEet(ProstrediCaEet.Testovaci, new HttpClient(prenos));
+        var klient = new HttpClient(prenos);
+        using var obnova = new ObnovaCaEet(ProstrediCaEet.Testovaci, klient);
 
         var vysledek = await obnova.ObnovitAsync(stavajici);
 
@@ -92,6 +94,16 @@ public class SitTesty
         Assert.Equal(["/api/request/renew", "/api/request/r1/status", "/api/request/r1/claim-download", "/api/request/r1/ack-download"],
             prenos.Zadosti.Select(z => z.Zadost.RequestUri!.AbsolutePath));
         Assert.All(prenos.Zadosti, z => Assert.Equal(3, z.Zadost.Headers.Authorization!.Parameter!.Split('.').Length));
+
+        // The same client, already used, serves a second renewal whose acknowledgment fails: the
+        // new certificate is still handed over.
+        potvrzeni = HttpStatusCode.InternalServerError;
+        using var znovu = new ObnovaCaEet(ProstrediCaEet.Testovaci, klient);
+        var nepotvrzeno = await znovu.ObnovitAsync(stavajici);
+        Assert.True(nepotvrzeno.Uspech);
+        Assert.Equal("nove-heslo", nepotvrzeno.Heslo);
+        Assert.NotNull(nepotvrzeno.Certifikat);
+        Assert.StartsWith("Nový certifikát je převzatý", nepotvrzeno.Chyba);
     }
 
     [Fact]

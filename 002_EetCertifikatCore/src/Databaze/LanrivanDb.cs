@@ -245,7 +245,8 @@ public sealed class LanrivanDb : IAsyncDisposable
                 case "password":
                     csb.Password = hodnota;
                     break;
-                case "sslmode" when Enum.TryParse<SslMode>(hodnota, ignoreCase: true, out var mode):
+                // libpq writes the modes with a hyphen (verify-full), the enum without one (VerifyFull).
+                case "sslmode" when Enum.TryParse<SslMode>(hodnota.Replace("-", ""), ignoreCase: true, out var mode):
                     csb.SslMode = mode;
                     break;
                 case "connect_timeout" when int.TryParse(hodnota, out var t):

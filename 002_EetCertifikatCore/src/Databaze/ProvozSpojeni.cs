@@ -466,9 +466,9 @@ public sealed class ProvozSpojeni : IProvozSpojeni
         {
             var plny = ParametryEet.PlnyKlic(klic);
             // Extra keys are compared as written, with null read as an empty string, matching the
-            // write path. URL and unit ID from Dalsi are added here, though the write path skipped
-            // them. Series keys are skipped here and reported separately below.
-            if (!barvaProRady.Contains(plny))
+            // write path. URL and unit ID from Dalsi are skipped, as the write path skips them.
+            // Series keys are skipped here and reported separately below.
+            if (!barvaProRady.Contains(plny) && !Stejne(plny, "EETCZ\\URL") && !Stejne(plny, "EETCZ\\IDJEDNOTKY"))
                 ocekavano[plny] = hodnota ?? "";
         }
 

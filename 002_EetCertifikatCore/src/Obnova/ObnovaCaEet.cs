@@ -37,7 +37,8 @@ public sealed partial class ObnovaCaEet : IDisposable
         // An existing BaseAddress on a supplied client is kept, and the environment address is
         // used only when none is set.
         _http.BaseAddress ??= new Uri(AdresaProstredi(prostredi));
-        _http.Timeout = TimeSpan.FromSeconds(60);
+        // The timeout is set only on a client created here; a supplied client keeps its owner's.
+        if (_vlastniKlient) _http.Timeout = TimeSpan.FromSeconds(60);
     }
 
     public static string AdresaProstredi(ProstrediCaEet p) => p switch
@@ -101,8 +102,18 @@ public sealed partial class ObnovaCaEet : IDisposable
 
             postup?.Report("Potvrzuji převzetí");
             // Receipt is acknowledged only after the PKCS#12 has been opened with its password, so
-            // a download that cannot be opened is never confirmed.
-            await PotvrditAsync(stavajici, reqId, ct);
+            // a download that cannot be opened is never confirmed. A failed acknowledgment still
+            // hands over the new certificate, which is already issued and downloaded.
+            try
+            {
+                await PotvrditAsync(stavajici, reqId, ct);
+            }
+            catch (Exception ex) when (ex is CertifikatException or HttpRequestException or TaskCanceledException)
+            {
+                return new VysledekObnovy(true, novy, heslo,
+                    "Nový certifikát je převzatý, ale převzetí se nepodařilo potvrdit certifikační autoritě.",
+                    "Nový certifikát si prosím uložte; žádost zůstane mezi nedokončenými. (" + ex.Message + ")");
+            }
 
             // The password is returned together with the opened certificate so the caller can
             // store or reopen the PKCS#12.
@@ -118,7 +129,8 @@ public sealed partial class ObnovaCaEet : IDisposable
                 "Spojení s certifikační autoritou se nepodařilo navázat.",
                 $"Zkontrolujte připojení k internetu. ({ex.Message})");
         }
-        catch (TaskCanceledException)
+        // A cancellation by the caller is passed on; only a timeout becomes a result.
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             return new VysledekObnovy(false, null, null,
                 "Certifikační autorita neodpověděla včas.",

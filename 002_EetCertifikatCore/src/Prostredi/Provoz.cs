@@ -58,6 +58,7 @@ public sealed class Provoz
     /// <summary>
     /// <see cref="string.Split(char)"/> by rozdělil i mezery uvnitř uvozovek
     /// (<c>sslrootcert='/…/Postgre_TLS long.crt'</c>) na dvě neplatné části connection stringu.
+    /// Středník mimo uvozovky dělí stejně jako mezera: sekce <c>[Provoz.DB]</c> se skládá přes <c>;</c>.
     /// </summary>
     internal static System.Collections.Generic.IEnumerable<string> RozdelitPodleMezer(string vstup)
     {
@@ -66,14 +67,15 @@ public sealed class Provoz
         foreach (char c in vstup)
         {
             // Quote characters are dropped from the output, and either kind toggles the same flag,
-            // so a ' inside "..." ends quoting.
-            if (c == '\'' || c == '"')
+            // so a ' inside "..." ends quoting. As in libpq, a quote opens quoting only right after
+            // '='; inside an unquoted value (password=Pa'ss) it is an ordinary character.
+            if ((c == '\'' || c == '"') && (vUvozovkach || (sb.Length > 0 && sb[^1] == '=')))
             {
                 vUvozovkach = !vUvozovkach;
             }
-            else if (char.IsWhiteSpace(c) && !vUvozovkach)
+            else if ((char.IsWhiteSpace(c) || c == ';') && !vUvozovkach)
             {
-                // Runs of whitespace produce no empty parts.
+                // Runs of separators (spaces, ";;") produce no empty parts.
                 if (sb.Length > 0)
                 {
                     yield return sb.ToString();
