@@ -2,6 +2,7 @@ using EetCertifikat.Core.Nastaveni;
 
 namespace EetCertifikat.Testy;
 
+[Collection("katalog vedle programu")]
 public class KatalogTesty
 {
     [Fact]

@@ -287,7 +287,10 @@ public partial class HlavniOkno : Window
     private async Task<IProvozSpojeni> OtevritPrihlasene(Provoz provoz)
     {
         IProvozSpojeni spojeni = await ProvozSpojeni.OtevritAsync(provoz, _zapisnik);
-        VysledekPrihlaseni vysledek = await spojeni.PrihlasitAsync(_jmeno, _heslo);
+        VysledekPrihlaseni vysledek;
+        // A login that throws closes the connection too, before the exception goes on.
+        try { vysledek = await spojeni.PrihlasitAsync(_jmeno, _heslo); }
+        catch { await spojeni.DisposeAsync(); throw; }
         if (!vysledek.Uspech)
         {
             // On a failed login the connection is closed here, because the caller gets only the

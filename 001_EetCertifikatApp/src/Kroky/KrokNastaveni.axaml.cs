@@ -696,7 +696,7 @@ public partial class KrokNastaveni : UserControl
             zmeny[pole.Polozka] = pole.Hodnota;
         }
         foreach (var p in _provozy)
-            p.IdJednotky = _idJednotky[p.Sekce].Text?.Trim();
+            p.IdJednotky = _idJednotky.GetValueOrDefault(p.Sekce)?.Text?.Trim() ?? p.IdJednotky;
 
         // konfigurace pluginu se sestaví z jeho stránky; chyba v ní uložení zastaví
         string? gwProvozni = null;
@@ -725,11 +725,14 @@ public partial class KrokNastaveni : UserControl
         // The connection is released before the handler runs, so a second click or a later return
         // cannot reuse it; Zavrit clears the field, so calling it twice only disposes once.
         Zavrit();
-        if (_noveRady.Count > 0)
-            _zapisnik.Info("číselné řady", "při uložení se založí: " + string.Join(", ", _noveRady.Select(r => r.Klic + " (" + r.Nazev + ")")));
+        // Only the proposed series still selected in their field are created.
+        var noveRady = _noveRady.Where(r =>
+            puvodni.GetValueOrDefault(r.Fiskalni ? "IDENTCISELRADAFISKALUCTY" : "IDENTCISELRADANEFISKALUCTY") == r.Klic).ToArray();
+        if (noveRady.Length > 0)
+            _zapisnik.Info("číselné řady", "při uložení se založí: " + string.Join(", ", noveRady.Select(r => r.Klic + " (" + r.Nazev + ")")));
         // The proposed series are passed as a snapshot array; they are created only by whoever
         // saves, so paging through the wizard never creates a series.
-        Pokracovat?.Invoke(new NastaveniKZapisu(zmeny, gwProvozni, puvodni, _noveRady.ToArray()));
+        Pokracovat?.Invoke(new NastaveniKZapisu(zmeny, gwProvozni, puvodni, noveRady));
     }
 
     /// <summary>

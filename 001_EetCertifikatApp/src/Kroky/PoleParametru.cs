@@ -75,6 +75,7 @@ public sealed class PoleParametru
             Grid.SetColumn(pravy, uzkeTed ? 0 : 1);
             Grid.SetRow(pravy, uzkeTed ? 1 : 0);
             Grid.SetColumnSpan(pravy, uzkeTed ? 2 : 1);
+            Grid.SetColumnSpan(levy, uzkeTed ? 2 : 1);
             pravy.Margin = new Thickness(0, uzkeTed ? 4 : 0, 0, 0);
         };
         // Places the notes once now, so the grid is laid out correctly before any SizeChanged
@@ -97,10 +98,14 @@ public sealed class PoleParametru
     // Co je vyplněno, jak to uživatel vidí: u nabídek popisek volby, ne hodnota.
     public string Zobrazeno => _ovladac switch
     {
-        ComboBox box => box.SelectedItem?.ToString() ?? Nic,
+        // Bez výběru zůstává uložená hodnota, která v nabídce není; ukáže se ta.
+        ComboBox box => box.SelectedItem?.ToString() ?? Hodnota ?? Nic,
         CheckBox zaskrt => zaskrt.IsChecked == true ? "ano" : "ne",
         TextBox pole => string.IsNullOrWhiteSpace(pole.Text) ? Nic : pole.Text.Trim(),
         DropDownButton tlacitko => tlacitko.Content?.ToString() ?? Nic,
+        // Nabídka s popisky: obal s nabídkou a polem pro jinou hodnotu, viditelným jen u ní.
+        StackPanel { Children: [ComboBox nabidka, TextBox jina, ..] } =>
+            jina.IsVisible ? (string.IsNullOrWhiteSpace(jina.Text) ? Nic : jina.Text.Trim()) : nabidka.SelectedItem?.ToString() ?? Nic,
         _ => string.IsNullOrWhiteSpace(Hodnota) ? Nic : Hodnota!
     };
 
@@ -239,11 +244,11 @@ public sealed class PoleParametru
                 ItemsSource = volby.Select(v => $"{v.Hodnota} — {v.Popis}").ToList(),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 SelectedIndex = int.TryParse(hodnota, out var h)
-                    ? Math.Max(0, volby.ToList().FindIndex(v => v.Hodnota == h)) : -1
+                    ? volby.ToList().FindIndex(v => v.Hodnota == h) : -1
             };
             // Indexes of the combo box match the indexes of volby one to one, because no "not set"
-            // entry is added here.
-            var pole = ok(box, () => box.SelectedIndex < 0 ? null : volby[box.SelectedIndex].Hodnota.ToString());
+            // entry is added here. With nothing selected, the stored value is kept as it is.
+            var pole = ok(box, () => box.SelectedIndex < 0 ? hodnota : volby[box.SelectedIndex].Hodnota.ToString());
             box.SelectionChanged += (_, _) => pole.PoZmene?.Invoke();
             return pole;
         }
@@ -383,10 +388,11 @@ public sealed class PoleParametru
         {
             ItemsSource = Popisky(volby),
             HorizontalAlignment = HorizontalAlignment.Stretch,
-            SelectedIndex = Math.Max(0, volby.FindIndex(p => string.Equals(p.Klic, hodnota?.Trim(), StringComparison.OrdinalIgnoreCase)))
+            SelectedIndex = hodnota is null ? 0 : volby.FindIndex(p => string.Equals(p.Klic, hodnota.Trim(), StringComparison.OrdinalIgnoreCase))
         };
-        // The list is handed over, so Pridat can append to it later.
-        var pole = hotovo(box, () => box.SelectedIndex <= 0 ? null : volby[box.SelectedIndex].Klic, volby, box);
+        // The list is handed over, so Pridat can append to it later. A stored key missing from the
+        // list selects nothing and is kept as it is.
+        var pole = hotovo(box, () => box.SelectedIndex < 0 ? hodnota : box.SelectedIndex == 0 ? null : volby[box.SelectedIndex].Klic, volby, box);
         box.SelectionChanged += (_, _) => pole.PoZmene?.Invoke();
         return pole;
     }
