@@ -89,10 +89,10 @@ public partial class HlavniOkno : Window
 
         // A zero or negative scaling would break the division, so 1 is used instead.
         double zvetseni = obrazovka.Scaling > 0 ? obrazovka.Scaling : 1;
-        double sirkaplochy = obrazovka.WorkingArea.Width / zvetseni;
-        double vyskaplochy = obrazovka.WorkingArea.Height / zvetseni;
-        Width = Rozmer(VychoziSirka, sirkaplochy, NejmensiSirka);
-        Height = Rozmer(VychoziVyska, vyskaplochy, NejmensiVyska);
+        double sirkaPlochy = obrazovka.WorkingArea.Width / zvetseni;
+        double vyskaPlochy = obrazovka.WorkingArea.Height / zvetseni;
+        Width = Rozmer(VychoziSirka, sirkaPlochy, NejmensiSirka);
+        Height = Rozmer(VychoziVyska, vyskaPlochy, NejmensiVyska);
         _zapisnik.Info("okno",
             $"plocha {obrazovka.WorkingArea.Width}×{obrazovka.WorkingArea.Height} px " +
             $"při měřítku {zvetseni:0.##}, okno {Width:0}×{Height:0}");

@@ -118,14 +118,14 @@ public partial class KrokCertifikat : UserControl
         // without it.
         if (topLevel is null) return;
 
-        var vyhled = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
+        var vyber = await topLevel.StorageProvider.OpenFilePickerAsync(new FilePickerOpenOptions
         {
             Title          = "Vyberte stažený certifikát",
             AllowMultiple  = false,
             FileTypeFilter = [TypCertifikatu, VsechnySoubory],
         });
 
-        var soubor = vyhled.FirstOrDefault();
+        var soubor = vyber.FirstOrDefault();
         if (soubor is null) return;
 
         var cesta = soubor.TryGetLocalPath();

@@ -699,27 +699,27 @@ public partial class KrokNastaveni : UserControl
             p.IdJednotky = _idJednotky.GetValueOrDefault(p.Sekce)?.Text?.Trim() ?? p.IdJednotky;
 
         // konfigurace pluginu se sestaví z jeho stránky; chyba v ní uložení zastaví
-        string? gwProvozni = null;
+        string? konfiguracePluginu = null;
         if (_plugin is not null)
         {
             // Plugin configuration errors stop the save after validation but before the connection
             // is closed, so the user stays on the summary and can go back.
-            var (pluginGw, chyba) = _plugin.Sestavit();
+            var (konfigurace, chyba) = _plugin.Sestavit();
             if (chyba is not null)
             {
                 Nahlasit(chyba);
                 return;
             }
-            gwProvozni = pluginGw;
+            konfiguracePluginu = konfigurace;
         }
 
         // úplné nastavení: původní hodnoty přepsané změnami a EIC z certifikátu
-        var puvodni = new Dictionary<string, string>(_puvodni, StringComparer.OrdinalIgnoreCase);
+        var ucinne = new Dictionary<string, string>(_puvodni, StringComparer.OrdinalIgnoreCase);
         foreach (var (klic, hodnota) in zmeny)
-            puvodni[klic] = hodnota;
+            ucinne[klic] = hodnota;
         // EIC is always overwritten from the certificate, regardless of what the database held or
         // whether the field was on a skipped page.
-        puvodni["EIC"] = _cert.Eic;
+        ucinne["EIC"] = _cert.Eic;
 
         _zapisnik.Info("nastavení", $"ke změně {zmeny.Count} parametrů: {string.Join(", ", zmeny.Keys)}");
         // The connection is released before the handler runs, so a second click or a later return
@@ -727,12 +727,12 @@ public partial class KrokNastaveni : UserControl
         Zavrit();
         // Only the proposed series still selected in their field are created.
         var noveRady = _noveRady.Where(r =>
-            puvodni.GetValueOrDefault(r.Fiskalni ? "IDENTCISELRADAFISKALUCTY" : "IDENTCISELRADANEFISKALUCTY") == r.Klic).ToArray();
+            ucinne.GetValueOrDefault(r.Fiskalni ? "IDENTCISELRADAFISKALUCTY" : "IDENTCISELRADANEFISKALUCTY") == r.Klic).ToArray();
         if (noveRady.Length > 0)
             _zapisnik.Info("číselné řady", "při uložení se založí: " + string.Join(", ", noveRady.Select(r => r.Klic + " (" + r.Nazev + ")")));
         // The proposed series are passed as a snapshot array; they are created only by whoever
         // saves, so paging through the wizard never creates a series.
-        Pokracovat?.Invoke(new NastaveniKZapisu(zmeny, gwProvozni, puvodni, noveRady));
+        Pokracovat?.Invoke(new NastaveniKZapisu(zmeny, konfiguracePluginu, ucinne, noveRady));
     }
 
     /// <summary>

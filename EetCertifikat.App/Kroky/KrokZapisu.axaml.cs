@@ -268,26 +268,26 @@ public partial class KrokZapisu : UserControl
         if (casti.Count == 0)
             return;
 
-        var c = casti[0];
+        var prvni = casti[0];
         RamKontroly.IsVisible = true;
         PanelKontroly.Children.Clear();
         PanelKontroly.Children.Add(new TextBlock { Text = "Zkontrolováno čtením z databáze", FontWeight = FontWeight.SemiBold, TextWrapping = TextWrapping.Wrap });
 
         PanelKontroly.Children.Add(Poznamka(
-            $"Certifikát se z databáze přečetl zpátky a je čitelný: poplatník {c.Poplatnik}, sériové číslo {c.SerioveCislo}, "
-            + $"platí do {c.PlatnyDo:d. M. yyyy}. Soukromý klíč je uložený a databáze ho zašifrovala."
-            + (c.KlicRozsifrovatelny == true ? " Ověřeno i to, že ho Lanrivan umí rozšifrovat." : "")));
+            $"Certifikát se z databáze přečetl zpátky a je čitelný: poplatník {prvni.Poplatnik}, sériové číslo {prvni.SerioveCislo}, "
+            + $"platí do {prvni.PlatnyDo:d. M. yyyy}. Soukromý klíč je uložený a databáze ho zašifrovala."
+            + (prvni.KlicRozsifrovatelny == true ? " Ověřeno i to, že ho Lanrivan umí rozšifrovat." : "")));
         // Null means the database could not answer, not that decryption failed. True adds a
         // sentence above, and false adds nothing.
-        if (c.KlicRozsifrovatelny is null)
+        if (prvni.KlicRozsifrovatelny is null)
             PanelKontroly.Children.Add(Poznamka("Jestli Lanrivan soukromý klíč umí rozšifrovat, tahle verze databáze odpovědět neumí – pozná se to až prvním odeslanou tržbou."));
 
-        var zprefixovano = casti.Sum(x => x.Overeno.Count);
-        if (zprefixovano > 0)
+        var overenoParametru = casti.Sum(x => x.Overeno.Count);
+        if (overenoParametru > 0)
             PanelKontroly.Children.Add(Poznamka(_provozy.Count == 1
-                ? $"Zpátky přečteno a ověřeno {zprefixovano} parametrů:"
-                : $"Zpátky přečteno a ověřeno {zprefixovano} parametrů ve {casti.Count} provozech:"));
-        foreach (var radek in c.Overeno)
+                ? $"Zpátky přečteno a ověřeno {overenoParametru} parametrů:"
+                : $"Zpátky přečteno a ověřeno {overenoParametru} parametrů ve {casti.Count} provozech:"));
+        foreach (var radek in prvni.Overeno)
             PanelKontroly.Children.Add(new SelectableTextBlock
             {
                 Text = "• " + radek,

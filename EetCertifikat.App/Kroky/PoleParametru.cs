@@ -191,8 +191,8 @@ public sealed class PoleParametru
         }
         if (definice.Zdroj != ZdrojSeznamu.Zadny && seznam is { Pouzitelny: true } && seznam.Polozky is { Count: 0 })
             poznamky.Children.Add(Poznamka("V databázi zatím není z čeho vybírat.", "#8a5a00"));
-        if (definice.Pevna is { } pevnaPoznamka)
-            poznamky.Children.Add(Poznamka(pevnaPoznamka.Vysvetleni, "#8a5a00"));
+        if (definice.Pevna is { } pevna)
+            poznamky.Children.Add(Poznamka(pevna.Vysvetleni, "#8a5a00"));
         if (definice.Popis.Length > 0)
             poznamky.Children.Add(Poznamka(definice.Popis, "#5f6b7a"));
 
@@ -230,7 +230,7 @@ public sealed class PoleParametru
         var duvod = Poznamka("", "#8a5a00");
         duvod.IsVisible = false;
 
-        PoleParametru ok(Control ovladac, Func<string?> precti, List<PolozkaSeznamu>? volby = null, ComboBox? vyber = null)
+        PoleParametru Hotovo(Control ovladac, Func<string?> precti, List<PolozkaSeznamu>? volby = null, ComboBox? vyber = null)
         {
             obal.Children.Add(ovladac);
             obal.Children.Add(duvod);
@@ -248,7 +248,7 @@ public sealed class PoleParametru
             };
             // Indexes of the combo box match the indexes of volby one to one, because no "not set"
             // entry is added here. With nothing selected, the stored value is kept as it is.
-            var pole = ok(box, () => box.SelectedIndex < 0 ? hodnota : volby[box.SelectedIndex].Hodnota.ToString());
+            var pole = Hotovo(box, () => box.SelectedIndex < 0 ? hodnota : volby[box.SelectedIndex].Hodnota.ToString());
             box.SelectionChanged += (_, _) => pole.PoZmene?.Invoke();
             return pole;
         }
@@ -258,7 +258,7 @@ public sealed class PoleParametru
             // "1", "true" and "t" are read as checked, but only "1" or "0" is written back. A
             // stored "true" therefore counts as changed even if untouched.
             var zaskrt = new CheckBox { Content = "ano", IsChecked = hodnota is "1" or "true" or "t" };
-            var pole = ok(zaskrt, () => zaskrt.IsChecked == true ? "1" : "0");
+            var pole = Hotovo(zaskrt, () => zaskrt.IsChecked == true ? "1" : "0");
             zaskrt.IsCheckedChanged += (_, _) => pole.PoZmene?.Invoke();
             return pole;
         }
@@ -269,13 +269,13 @@ public sealed class PoleParametru
             if (seznam is not { Pouzitelny: true })
                 return Nedostupne(definice, obal, duvod, hodnota, seznam?.ProcNejde ?? "Seznam se nepodařilo načíst z databáze.");
             if (definice.VybratVic)
-                return VyberVice(definice, obal, duvod, hodnota, seznam.Polozky, ok);
-            return VyberJeden(hodnota, seznam.Polozky, ok);
+                return VyberVice(definice, obal, duvod, hodnota, seznam.Polozky, Hotovo);
+            return VyberJeden(hodnota, seznam.Polozky, Hotovo);
         }
 
         // Pevně daný výčet možností s popisky: obsluha vybírá popisek.
         if (definice.Moznosti is { Count: > 0 })
-            return Nabidka(definice, hodnota, ok);
+            return Nabidka(definice, hodnota, Hotovo);
 
         var textPole = new TextBox
         {
@@ -286,7 +286,7 @@ public sealed class PoleParametru
         PoleParametru? psane = null;
         // Blank or whitespace-only text reads as null, and anything else is trimmed. A stored
         // value with surrounding spaces therefore shows as changed.
-        psane = ok(textPole, () => string.IsNullOrWhiteSpace(textPole.Text) ? null : textPole.Text.Trim());
+        psane = Hotovo(textPole, () => string.IsNullOrWhiteSpace(textPole.Text) ? null : textPole.Text.Trim());
         textPole.TextChanged += (_, _) => psane?.PoZmene?.Invoke();
         return psane;
     }
@@ -321,17 +321,17 @@ public sealed class PoleParametru
     {
         var moznosti = definice.Moznosti!;
         // The comparison uses the trimmed stored value. A null value matches no option.
-        bool v = moznosti.Any(m => m.Hodnota == hodnota?.Trim());
+        bool znama = moznosti.Any(m => m.Hodnota == hodnota?.Trim());
         // An unmatched stored value is shown as a custom value only when custom values are
         // allowed. Otherwise the field falls back to "not set".
-        bool jina = definice.VlastniHodnota && !v && !string.IsNullOrWhiteSpace(hodnota);
+        bool jina = definice.VlastniHodnota && !znama && !string.IsNullOrWhiteSpace(hodnota);
         var popisky = new List<string> { Nic };
         popisky.AddRange(moznosti.Select(m => m.Popis));
         if (definice.VlastniHodnota) popisky.Add("Jiná hodnota…");
         // Example: with options A and B and custom values allowed, the labels are [not set, A, B,
         // Other]. Stored B gives index 2, stored X gives index 3, and empty gives 0.
         int index = jina ? popisky.Count - 1
-            : v ? moznosti.ToList().FindIndex(m => m.Hodnota == hodnota!.Trim()) + 1
+            : znama ? moznosti.ToList().FindIndex(m => m.Hodnota == hodnota!.Trim()) + 1
             : 0;
         var box = new ComboBox { ItemsSource = popisky, SelectedIndex = index, HorizontalAlignment = HorizontalAlignment.Stretch };
         var pole = new TextBox
@@ -344,7 +344,7 @@ public sealed class PoleParametru
         var chyba = new TextBlock { FontSize = 12, Foreground = new SolidColorBrush(Color.Parse("#b3261e")), TextWrapping = TextWrapping.Wrap, IsVisible = false };
         // The last label is the custom entry only when VlastniHodnota is set. Otherwise the last
         // label is a real option.
-        bool jinaZvolena() => definice.VlastniHodnota && box.SelectedIndex == popisky.Count - 1;
+        bool JinaZvolena() => definice.VlastniHodnota && box.SelectedIndex == popisky.Count - 1;
         void Tvar(object? o, EventArgs e)
         {
             bool ok = definice.TvarSedi(pole.Text);
@@ -355,7 +355,7 @@ public sealed class PoleParametru
         Func<string?> precti = () =>
         {
             // A blank custom text reads as null rather than as an empty string.
-            if (jinaZvolena()) return string.IsNullOrWhiteSpace(pole.Text) ? null : pole.Text.Trim();
+            if (JinaZvolena()) return string.IsNullOrWhiteSpace(pole.Text) ? null : pole.Text.Trim();
             // Index 0 is "not set" and reads as null. Every other index is shifted by one relative
             // to moznosti.
             return box.SelectedIndex > 0 ? moznosti[box.SelectedIndex - 1].Hodnota : null;
@@ -367,7 +367,7 @@ public sealed class PoleParametru
         // Passing no list and no combo box means Pridat does nothing for this field.
         var vysledek = hotovo(pruh, precti, null, null);
         // Switching the selection hides any format error left over from the custom text.
-        box.SelectionChanged += (_, _) => { pole.IsVisible = jinaZvolena(); chyba.IsVisible = false; vysledek.PoZmene?.Invoke(); };
+        box.SelectionChanged += (_, _) => { pole.IsVisible = JinaZvolena(); chyba.IsVisible = false; vysledek.PoZmene?.Invoke(); };
         pole.TextChanged += (_, _) => vysledek.PoZmene?.Invoke();
         return vysledek;
     }

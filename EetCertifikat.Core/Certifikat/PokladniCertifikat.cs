@@ -209,10 +209,10 @@ public sealed class PokladniCertifikat : IDisposable
     /// </summary>
     public bool KlicOdpovidaCertifikatu()
     {
-        using RSA? prijemce = _leaf.GetRSAPublicKey();
+        using RSA? verejny = _leaf.GetRSAPublicKey();
         // Compares SubjectPublicKeyInfo bytes; false when the leaf has no RSA public key.
-        return prijemce is not null &&
-               prijemce.ExportSubjectPublicKeyInfo().AsSpan().SequenceEqual(_klic.ExportSubjectPublicKeyInfo());
+        return verejny is not null &&
+               verejny.ExportSubjectPublicKeyInfo().AsSpan().SequenceEqual(_klic.ExportSubjectPublicKeyInfo());
     }
 
     /// <summary>
@@ -225,16 +225,16 @@ public sealed class PokladniCertifikat : IDisposable
     /// </summary>
     public string VytvoritJwt(TimeSpan? platnost = null)
     {
-        var c = platnost ?? TimeSpan.FromMinutes(4);
+        var doba = platnost ?? TimeSpan.FromMinutes(4);
         // Only the upper bound is checked; zero or negative durations pass and give exp not after
         // iat.
-        if (c > TimeSpan.FromMinutes(5))
+        if (doba > TimeSpan.FromMinutes(5))
             throw new ArgumentOutOfRangeException(nameof(platnost), "CA EET odmítá tokeny s platností delší než 5 minut.");
 
         var ted = DateTimeOffset.UtcNow;
         // Both times are whole Unix seconds taken from one instant, so exp minus iat equals the
         // duration truncated, e.g. 240 for 4 minutes.
-        long vystaveno = ted.ToUnixTimeSeconds(), platnostDo = ted.Add(c).ToUnixTimeSeconds();
+        long vystaveno = ted.ToUnixTimeSeconds(), platnostDo = ted.Add(doba).ToUnixTimeSeconds();
 
         var hlavicka = Base64Url(Encoding.UTF8.GetBytes(
             $$"""{"alg":"RS256","typ":"JWT","x5t#S256":"{{OtiskSha256Base64Url}}"}"""));

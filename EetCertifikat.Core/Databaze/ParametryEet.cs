@@ -80,7 +80,7 @@ public sealed class ParametryEet
         // Series are created before the transaction: CiselneRady tries the next key after a taken
         // one, and a failed statement would abort a transaction.
         var zapis = new List<(string Klic, string Hodnota)>();
-        var barvaProRady = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var kliceRad = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         var zalozene = new List<string>();
         foreach (var navrzena in nastaveni?.NoveRady ?? [])
         {
@@ -89,11 +89,11 @@ public sealed class ParametryEet
             if (zalozeni.Rada is null)
                 return new VysledekZapisu(false, zalozeni.Chyba, zalozeni.CoSTim);
             var klic = navrzena.Fiskalni ? ProvozSpojeni.KlicRadaFiskalni : ProvozSpojeni.KlicRadaNefiskalni;
-            barvaProRady.Add(klic);
+            kliceRad.Add(klic);
             zalozene.Add($"„{zalozeni.Rada.Nazev}“ ({zalozeni.Rada.Klic})");
             zapis.Add((klic, zalozeni.Rada.Klic));
         }
-        zapis.AddRange(ProvozSpojeni.ParametryKZapisu(cert, nastaveni, barvaProRady));
+        zapis.AddRange(ProvozSpojeni.ParametryKZapisu(cert, nastaveni, kliceRad));
 
         var konfigurace = new JsonObject();
         foreach (var (klic, hodnota) in KonfiguracePluginu.PolozkyPruvodce(nastaveni?.KonfiguracePluginu ?? ""))

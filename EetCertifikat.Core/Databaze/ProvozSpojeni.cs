@@ -259,14 +259,14 @@ public sealed class ProvozSpojeni : IProvozSpojeni
         var zapis = new VstupConfigApp();
 
         // Navržené číselné řady založí funkce při uložení.
-        var barvaProRady = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var kliceRad = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         // Each proposed series is written into the fiscal or the non-fiscal series key. The key is
         // remembered so that a value for the same key in Dalsi cannot overwrite the series
         // assignment.
         foreach (var navrzena in nastaveni?.NoveRady ?? Array.Empty<NavrzenaRada>())
         {
             var klic = navrzena.Fiskalni ? KlicRadaFiskalni : KlicRadaNefiskalni;
-            barvaProRady.Add(klic);
+            kliceRad.Add(klic);
             // The arguments 1, 999999 and 6 are passed to CiselnaRada as they stand for every
             // proposed series.
             zapis.CiselnaRada(klic, navrzena.Nazev, navrzena.Klic, null, 1, 999999, 6, null);
@@ -275,7 +275,7 @@ public sealed class ProvozSpojeni : IProvozSpojeni
         }
 
         postup?.Report("Skládám nastavení k uložení");
-        foreach (var (klic, hodnota) in ParametryKZapisu(cert, nastaveni, barvaProRady))
+        foreach (var (klic, hodnota) in ParametryKZapisu(cert, nastaveni, kliceRad))
             zapis.Parametr(klic, hodnota, null);
 
         var konfigurace = KonfiguracePluginu.PolozkyPruvodce(nastaveni?.KonfiguracePluginu);
@@ -328,7 +328,7 @@ public sealed class ProvozSpojeni : IProvozSpojeni
     /// navržená číselná řada.
     /// </summary>
     internal static IEnumerable<(string Klic, string Hodnota)> ParametryKZapisu(
-        PokladniCertifikat cert, NastaveniEet? nastaveni, IReadOnlySet<string> barvaProRady)
+        PokladniCertifikat cert, NastaveniEet? nastaveni, IReadOnlySet<string> kliceRad)
     {
         yield return ("EETCZ\\CERTIFIKAT", cert.CertifikatPem);
         yield return ("EETCZ\\PRIVATNIKLIC", cert.PrivatniKlicPem);
@@ -350,7 +350,7 @@ public sealed class ProvozSpojeni : IProvozSpojeni
             // precedence. Without this skip, a blank extra entry could clear a value that was just
             // set.
             if (Stejne(plny, "EETCZ\\URL") || Stejne(plny, "EETCZ\\IDJEDNOTKY")
-                || barvaProRady.Contains(plny))
+                || kliceRad.Contains(plny))
                 continue;
 
             // A null extra value is written as an empty string, which clears that key, unlike the
@@ -458,9 +458,9 @@ public sealed class ProvozSpojeni : IProvozSpojeni
         if (!string.IsNullOrWhiteSpace(nastaveni?.IdJednotky))
             ocekavano["EETCZ\\IDJEDNOTKY"] = nastaveni.IdJednotky.Trim();
 
-        var barvaProRady = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var kliceRad = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var navrzena in nastaveni?.NoveRady ?? Array.Empty<NavrzenaRada>())
-            barvaProRady.Add(navrzena.Fiskalni ? KlicRadaFiskalni : KlicRadaNefiskalni);
+            kliceRad.Add(navrzena.Fiskalni ? KlicRadaFiskalni : KlicRadaNefiskalni);
 
         foreach (var (klic, hodnota) in nastaveni?.Dalsi ?? new Dictionary<string, string?>())
         {
@@ -468,7 +468,7 @@ public sealed class ProvozSpojeni : IProvozSpojeni
             // Extra keys are compared as written, with null read as an empty string, matching the
             // write path. URL and unit ID from Dalsi are skipped, as the write path skips them.
             // Series keys are skipped here and reported separately below.
-            if (!barvaProRady.Contains(plny) && !Stejne(plny, "EETCZ\\URL") && !Stejne(plny, "EETCZ\\IDJEDNOTKY"))
+            if (!kliceRad.Contains(plny) && !Stejne(plny, "EETCZ\\URL") && !Stejne(plny, "EETCZ\\IDJEDNOTKY"))
                 ocekavano[plny] = hodnota ?? "";
         }
 
@@ -489,7 +489,7 @@ public sealed class ProvozSpojeni : IProvozSpojeni
 
         // A series key is reported only when it ended up with a value. An empty one is left out of
         // both lists rather than counted as a mismatch.
-        foreach (var plnyKlic in barvaProRady)
+        foreach (var plnyKlic in kliceRad)
         {
             var hodnota = po.Globalni(plnyKlic);
             if (!string.IsNullOrWhiteSpace(hodnota))

@@ -142,9 +142,9 @@ public sealed class CiselneRady
         // the method falls through to the failure result below.
         foreach (var pripona in Pripony())
         {
-            var vzorec = pripona.Length == 0;
-            var klic = vzorec ? navrh.Klic : zakladniKlic + pripona;
-            var nazev = vzorec ? navrh.Nazev : zakladniNazev + " " + pripona;
+            var bezPripony = pripona.Length == 0;
+            var klic = bezPripony ? navrh.Klic : zakladniKlic + pripona;
+            var nazev = bezPripony ? navrh.Nazev : zakladniNazev + " " + pripona;
 
             try
             {

@@ -15,7 +15,7 @@ public static class HledacInstalace
 {
     private const string ZnackaSeptimu4 = "ASWpkg.bpl";
     private const string Ini = "Manazer.ini";
-    private const string ZnackaSeptimuTri = "Lanrivan3.dlr";
+    private const string ZnackaSeptimu3 = "Lanrivan3.dlr";
 
     /// <summary>
     /// Pevný strop zanoření pod jeden kořen — skutečná instalace sedí v prvních vrstvách, hlubší větev je obvykle
@@ -64,7 +64,7 @@ public static class HledacInstalace
             if (NajitSoubor(plna, ZnackaSeptimu4) is not { } bpl) continue;
 
             // Lanrivan 3 je jiná instalace než Lanrivan 4 — pozná se podle `Lanrivan3.dlr`.
-            if (NajitSoubor(plna, ZnackaSeptimuTri) is not null)
+            if (NajitSoubor(plna, ZnackaSeptimu3) is not null)
             {
                 zapisnik?.Info("hledání", plna + ": Lanrivan 3 (je tu Lanrivan3.dlr) → přeskakuji");
                 // DuvodNenalezeni is ordered by how far a folder got, so a later, shallower result
@@ -217,7 +217,7 @@ public static class HledacInstalace
     {
         if (!OperatingSystem.IsWindows()) yield break;
 
-        var rozcesti = new (RegistryKey koren, string strom)[]
+        var umisteni = new (RegistryKey koren, string strom)[]
         {
             (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"),
             (Microsoft.Win32.Registry.LocalMachine, @"SOFTWARE\WOW6432Node\Microsoft\Windows\CurrentVersion\Uninstall"),
@@ -226,23 +226,23 @@ public static class HledacInstalace
 
         // Paths are collected first and expanded afterwards, so all registry keys are closed
         // before the lazy filesystem walk starts.
-        var vytvrzene = new List<string>();
-        foreach (var (koren, strom) in rozcesti)
+        var cesty = new List<string>();
+        foreach (var (koren, strom) in umisteni)
         {
-            RegistryKey? rod = null;
-            try { rod = koren.OpenSubKey(strom); } catch { }
-            if (rod is null) continue;
+            RegistryKey? seznam = null;
+            try { seznam = koren.OpenSubKey(strom); } catch { }
+            if (seznam is null) continue;
 
             // The discard-named using disposes each registry key at the end of its scope,
             // including when a later step continues early.
-            using var _ = rod;
+            using var _ = seznam;
             string[] jmena;
-            try { jmena = rod.GetSubKeyNames(); } catch { continue; }
+            try { jmena = seznam.GetSubKeyNames(); } catch { continue; }
 
             foreach (var jmeno in jmena)
             {
                 RegistryKey? produkt = null;
-                try { produkt = rod.OpenSubKey(jmeno); } catch { continue; }
+                try { produkt = seznam.OpenSubKey(jmeno); } catch { continue; }
                 if (produkt is null) continue;
 
                 using var __ = produkt;
@@ -253,18 +253,18 @@ public static class HledacInstalace
 
                 // `InstallLocation` někdy končí lomítkem.
                 if (produkt.GetValue("InstallLocation") is string misto && misto.Length > 0)
-                    vytvrzene.Add(misto.Trim().TrimEnd(Path.DirectorySeparatorChar));
+                    cesty.Add(misto.Trim().TrimEnd(Path.DirectorySeparatorChar));
 
                 if (produkt.GetValue("DisplayIcon") is string ikona && ikona.Length > 0)
                 {
                     // `C:\ASW\Manazer.exe,0` — kus před čárkou, bez uvozovek kolem cesty.
                     var cast = ikona.Split(',')[0].Trim('"', ' ');
-                    if (Path.GetDirectoryName(cast) is { Length: > 0 } slozka) vytvrzene.Add(slozka);
+                    if (Path.GetDirectoryName(cast) is { Length: > 0 } slozka) cesty.Add(slozka);
                 }
             }
         }
 
-        foreach (var slozka in vytvrzene)
+        foreach (var slozka in cesty)
             foreach (var dil in SeSlozkamiPod(slozka)) yield return dil;
     }
 
@@ -293,7 +293,7 @@ public static class HledacInstalace
     private static IEnumerable<string> ZProhledaniDisku(Zapisnik? zapisnik, Pocitadlo pocet, CancellationToken ct)
     {
         var hodiny = Hodiny();
-        foreach (var koren in Koreny_ProProchod())
+        foreach (var koren in KorenyProProchod())
         {
             // One shared counter and stopwatch span all roots; once the budget runs out on one
             // root, later roots are not walked at all.
@@ -376,10 +376,10 @@ public static class HledacInstalace
         foreach (var jmeno in new[] { "Windows", "$Recycle.Bin", "System Volume Information", "$WinREAgent", "Recovery", "MSOCache", "PerfLogs" })
             nestupovat.Add(Path.Combine(koren, jmeno));
 
-        var uzivatelé = Path.Combine(koren, "Users");
+        var uzivatele = Path.Combine(koren, "Users");
         try
         {
-            foreach (var profil in Directory.EnumerateDirectories(uzivatelé))
+            foreach (var profil in Directory.EnumerateDirectories(uzivatele))
                 nestupovat.Add(Path.Combine(profil, "AppData"));
         }
         catch { /* složka Users chybí nebo není přístupná */ }
@@ -452,7 +452,7 @@ public static class HledacInstalace
     /// Kořeny pro prohledání disku — na Windows disky, jinde <c>/opt</c>, <c>/usr/local</c>, <c>/srv</c>, domov
     /// a <c>drive_c</c> Wine prefixů.
     /// </summary>
-    private static IEnumerable<string> Koreny_ProProchod()
+    private static IEnumerable<string> KorenyProProchod()
     {
         if (OperatingSystem.IsWindows())
         {
@@ -489,10 +489,10 @@ public static class HledacInstalace
                 yield return adresar;
                 continue;
             }
-            string[] podle;
-            try { podle = Directory.GetDirectories(adresar); }
+            string[] podslozky;
+            try { podslozky = Directory.GetDirectories(adresar); }
             catch { continue; }
-            foreach (var jmeno in podle)
+            foreach (var jmeno in podslozky)
                 if (Directory.Exists(Path.Combine(jmeno, "drive_c"))) yield return jmeno;
         }
     }
@@ -508,12 +508,12 @@ public static class HledacInstalace
         var domov = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         if (string.IsNullOrEmpty(domov)) yield break;
 
-        string[] rucne_dosazene;
+        string[] wineSlozky;
         // The pattern matches ".wine" and variants such as ".wine64" or ".wine-pos" directly in
         // the home folder.
-        try { rucne_dosazene = Directory.GetDirectories(domov, ".wine*"); }
-        catch { rucne_dosazene = Array.Empty<string>(); }
-        foreach (var d in rucne_dosazene)
+        try { wineSlozky = Directory.GetDirectories(domov, ".wine*"); }
+        catch { wineSlozky = Array.Empty<string>(); }
+        foreach (var d in wineSlozky)
             yield return d;
 
         foreach (var kandidat in new[]

@@ -34,7 +34,7 @@ public static class ManazerIni
     public static IReadOnlyList<Provoz> NacistProvozy(string cestaKIni)
     {
         var ini = IniSoubor.Nacist(cestaKIni);
-        var výsledek = new List<Provoz>();
+        var vysledek = new List<Provoz>();
 
         foreach (var sekce in ini.Sekce)
         {
@@ -46,7 +46,7 @@ public static class ManazerIni
             var appName = sekce.Hodnota("AppName") ?? "";
             // Prázdný titulek nahradí AppName.
             var title = sekce.Hodnota("Title") ?? "";
-            výsledek.Add(new Provoz
+            vysledek.Add(new Provoz
             {
                 Sekce = sekce.Nazev,
                 Nazev = string.IsNullOrWhiteSpace(title) ? appName : title,
@@ -57,15 +57,15 @@ public static class ManazerIni
                 KlientAppKlic = ZjistitKlienta(ini, sekce.Nazev, appName),
             });
         }
-        return výsledek;
+        return vysledek;
     }
 
     private static string ZjistitConnString(IniSoubor ini, IniSekce sekce)
     {
         // Jednořadový tvar `DB=Ovladač;Server=…;…`, jinak sekce `[Prov.DB]`.
-        var jedním = sekce.Hodnota("DB");
+        var jednoradovy = sekce.Hodnota("DB");
         // A non-blank DB key wins over a [Prov.DB] section, even if that section also exists.
-        if (!string.IsNullOrWhiteSpace(jedním)) return jedním;
+        if (!string.IsNullOrWhiteSpace(jednoradovy)) return jednoradovy;
 
         var dbSekce = ini.Najit(sekce.Nazev + ".DB");
         if (dbSekce == null) return "";
