@@ -137,7 +137,6 @@ public partial class HlavniOkno : Window
     /// </summary>
     private void Nahlasit(Exception ex)
     {
-        string podnadpis = "Chyba";
         SelectableTextBlock text = new()
         {
             Text = "Program narazil na nečekanou chybu.\n\n" + ex.Message +
@@ -145,7 +144,7 @@ public partial class HlavniOkno : Window
                    (_zapisnik.Cesta == null ? "" : $"\nProtokol: {_zapisnik.Cesta}"),
             TextWrapping = Avalonia.Media.TextWrapping.Wrap
         };
-        Zobrazit(podnadpis, text);
+        Zobrazit("Chyba", text);
     }
 
     // ---------------------------------------------------------------------
@@ -328,14 +327,13 @@ public partial class HlavniOkno : Window
 
     private async Task UlozitProtokolAsync()
     {
-        IStorageProvider uloziste = StorageProvider;
         FilePickerSaveOptions volby = new()
         {
             Title = "Uložit protokol pro podporu",
             SuggestedFileName = $"nastaveni-eet-{DateTime.Now:yyyyMMdd-HHmm}.txt",
             DefaultExtension = "txt"
         };
-        IStorageFile? soubor = await uloziste.SaveFilePickerAsync(volby);
+        IStorageFile? soubor = await StorageProvider.SaveFilePickerAsync(volby);
         // Null means the user cancelled the dialog.
         if (soubor == null) return;
         await using Stream proud = await soubor.OpenWriteAsync();

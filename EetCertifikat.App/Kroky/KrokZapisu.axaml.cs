@@ -305,14 +305,13 @@ public partial class KrokZapisu : UserControl
             + "Ověřené je, že nastavení je v databázi uložené správně."));
     }
 
-    string Adresa() => Hodnota("URL");
+    string? Adresa() => Hodnota("URL");
 
     /// <summary>
-    /// Returns the trimmed value, or null for a missing, empty or whitespace-only setting, despite
-    /// the non-nullable return type.
+    /// Returns the trimmed value, or null for a missing, empty or whitespace-only setting.
     /// </summary>
-    string Hodnota(string polozka) =>
-        _nastaveni.Ucinne.TryGetValue(polozka, out var hodnota) && !string.IsNullOrWhiteSpace(hodnota) ? hodnota.Trim() : null!;
+    string? Hodnota(string polozka) =>
+        _nastaveni.Ucinne.TryGetValue(polozka, out var hodnota) && !string.IsNullOrWhiteSpace(hodnota) ? hodnota.Trim() : null;
 
     static TextBlock Poznamka(string text) => new()
     {

@@ -13,7 +13,7 @@ namespace EetCertifikat.App.Kroky;
 /// <param name="Ucinne">Účinné hodnoty parametrů.</param>
 /// <param name="NoveRady">Nově navržené rady; může být <c>null</c>.</param>
 public sealed record NastaveniKZapisu(
-    IReadOnlyDictionary<String, String> Parametry,
-    String KonfiguracePluginu,
-    IReadOnlyDictionary<String, String> Ucinne,
+    IReadOnlyDictionary<string, string> Parametry,
+    string KonfiguracePluginu,
+    IReadOnlyDictionary<string, string> Ucinne,
     IReadOnlyList<NavrzenaRada>? NoveRady = null);

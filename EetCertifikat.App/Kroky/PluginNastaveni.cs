@@ -86,14 +86,13 @@ public sealed class PluginNastaveni
         // SelectedIndex falls back to 0 when the stored interval is not in IntervalHodnoty
         // (IndexOf gives -1), so an unknown value shows as the default entry and is saved as "" on
         // the next save.
-        var interval = new ComboBox
+        _interval = new ComboBox
         {
             ItemsSource = IntervalPopisky,
             SelectedIndex = Math.Max(0, Array.IndexOf(IntervalHodnoty, _konfigurace.Interval)),
             HorizontalAlignment = HorizontalAlignment.Stretch,
         };
-        _interval = interval;
-        yield return Obal(interval,
+        yield return Obal(_interval,
             "Po jaké době se zkouší odeslat, co zůstalo neodeslané. Výchozí je 10 vteřin.",
             "Interval opakování");
         // This date is fixed display text. Sestavit saves KatalogParametru.DatumZahajeni, so the

@@ -169,13 +169,11 @@ public sealed class PoleParametru
             FontSize = 13
         });
 
-        string? puvodni = vDatabazi;
-
         // A fixed value takes precedence over the type and any list: such a field never gets an
         // editable control.
         var pole = definice.Pevna is not null
-            ? Pevne(definice, obal, definice.Pevna, puvodni)
-            : Postavit(definice, obal, hodnota, seznam, puvodni);
+            ? Pevne(definice, obal, definice.Pevna, vDatabazi)
+            : Postavit(definice, obal, hodnota, seznam, vDatabazi);
 
         // Poznámky jdou vedle pole, na úzko pod něj.
         var poznamky = new StackPanel { Spacing = 6 };

@@ -338,10 +338,10 @@ public sealed class ProvozSpojeni : IProvozSpojeni
             yield return ("EETCZ\\EIC", cert.Eic);
 
         if (!string.IsNullOrWhiteSpace(nastaveni?.Url))
-            yield return ("EETCZ\\URL", nastaveni!.Url.Trim());
+            yield return ("EETCZ\\URL", nastaveni.Url.Trim());
 
         if (!string.IsNullOrWhiteSpace(nastaveni?.IdJednotky))
-            yield return ("EETCZ\\IDJEDNOTKY", nastaveni!.IdJednotky.Trim());
+            yield return ("EETCZ\\IDJEDNOTKY", nastaveni.IdJednotky.Trim());
 
         foreach (var (klic, hodnota) in nastaveni?.Dalsi ?? new Dictionary<string, string?>())
         {

@@ -106,8 +106,8 @@ public sealed class VstupConfigApp
     {
         var koren = new JsonObject();
         // Stejné pořadí, jaké posílá instalátor.
-        if (_rady.Count > 0) koren["b_sequence"] = new JsonArray([.. _rady.Select(o => (JsonNode?)o.DeepClone()).ToArray()]);
-        if (_parametry.Count > 0) koren["p_parametryitem"] = new JsonArray([.. _parametry.Select(o => (JsonNode?)o.DeepClone()).ToArray()]);
+        if (_rady.Count > 0) koren["b_sequence"] = new JsonArray([.. _rady.Select(o => o.DeepClone())]);
+        if (_parametry.Count > 0) koren["p_parametryitem"] = new JsonArray([.. _parametry.Select(o => o.DeepClone())]);
         if (_plugin is not null) koren["b_pluginactive"] = _plugin.DeepClone();
         return koren.ToJsonString(new JsonSerializerOptions { WriteIndented = false });
     }

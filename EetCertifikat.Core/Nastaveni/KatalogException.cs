@@ -1,6 +1,3 @@
-using System;
-using System.Text.Json.Nodes;
-
 namespace EetCertifikat.Core.Nastaveni;
 
 /// <summary>Chyba čtení nebo zápisu konfigurace.</summary>
@@ -10,8 +7,8 @@ public sealed class KatalogException : Exception
     /// CoSTim is optional and may stay null; inner is passed through to the base exception
     /// unchanged, including null.
     /// </summary>
-    public KatalogException(string zprava, string? coSTim = null, Exception vnitrni = null)
-        : base(zprava, vnitrni!)
+    public KatalogException(string zprava, string? coSTim = null, Exception? vnitrni = null)
+        : base(zprava, vnitrni)
     {
         CoSTim = coSTim;
     }

@@ -273,9 +273,7 @@ public static class HledacInstalace
     /// </summary>
     private static IEnumerable<string> ZObvyklychMist()
     {
-        var kořen = Koreny();
-
-        foreach (var koren in kořen)
+        foreach (var koren in Koreny())
         {
             if (!Directory.Exists(koren)) continue;
             foreach (var jmeno in ObvykleNazvy)

@@ -10,10 +10,10 @@ namespace EetCertifikat.Core.Prostredi;
 /// </summary>
 public sealed class IniSoubor
 {
-    public System.Collections.Generic.List<IniSekce> Sekce { get; } = new();
+    public List<IniSekce> Sekce { get; } = new();
 
     public IniSekce? Najit(string nazev) =>
-        System.Linq.Enumerable.FirstOrDefault(Sekce, s => string.Equals(s.Nazev, nazev, System.StringComparison.OrdinalIgnoreCase));
+        Sekce.FirstOrDefault(s => string.Equals(s.Nazev, nazev, System.StringComparison.OrdinalIgnoreCase));
 
     static IniSoubor()
     {
@@ -66,7 +66,7 @@ public sealed class IniSoubor
     }
 
     /// <summary>Zpracuje sadu textových řádků INI souboru — samostatná testovatelná funkce.</summary>
-    public static IniSoubor Zpracovat(System.Collections.Generic.IEnumerable<string> radky)
+    public static IniSoubor Zpracovat(IEnumerable<string> radky)
     {
         var soubor = new IniSoubor();
         IniSekce? aktualni = null;

@@ -35,7 +35,7 @@ public sealed class Provoz
         var sb = new StringBuilder();
         // Splitting quote-aware keeps a quoted value with spaces as one part, so masking sees
         // whole name=value pairs.
-        foreach (string cast in RozdelitPodleMezer(connStr!))
+        foreach (string cast in RozdelitPodleMezer(connStr))
         {
             int rovnaSe = cast.IndexOf('=');
             // A part starting with '=' has no name and is copied unchanged.
@@ -60,7 +60,7 @@ public sealed class Provoz
     /// (<c>sslrootcert='/…/Postgre_TLS long.crt'</c>) na dvě neplatné části connection stringu.
     /// Středník mimo uvozovky dělí stejně jako mezera: sekce <c>[Provoz.DB]</c> se skládá přes <c>;</c>.
     /// </summary>
-    internal static System.Collections.Generic.IEnumerable<string> RozdelitPodleMezer(string vstup)
+    internal static IEnumerable<string> RozdelitPodleMezer(string vstup)
     {
         var sb = new StringBuilder();
         bool vUvozovkach = false;
