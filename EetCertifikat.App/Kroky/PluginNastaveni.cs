@@ -95,9 +95,9 @@ public sealed class PluginNastaveni
         yield return Obal(_interval,
             "Po jaké době se zkouší odeslat, co zůstalo neodeslané. Výchozí je 10 vteřin.",
             "Interval opakování");
-        // This date is fixed display text. Sestavit saves KatalogParametru.DatumZahajeni, so the
-        // two must be kept in agreement by hand.
-        yield return Obal(new SelectableTextBlock { Text = "1. 1. 2027", FontWeight = FontWeight.SemiBold },
+        // The date is shown from KatalogParametru.DatumZahajeniText; Sestavit saves
+        // KatalogParametru.DatumZahajeni.
+        yield return Obal(new SelectableTextBlock { Text = KatalogParametru.DatumZahajeniText, FontWeight = FontWeight.SemiBold },
             "Datum zahájení evidence. Nastavuje průvodce a měnit se nedá; do tohoto dne plugin " +
             "žádnou tržbu neodešle.",
             "Začátek evidence");
@@ -119,7 +119,7 @@ public sealed class PluginNastaveni
         yield return ("Spropitné v evidované tržbě", _spropitne.IsChecked == true ? "zahrnout" : "nezahrnovat");
         yield return ("Kde běží odesílání", "Konsolidovaná databáze odesílá za všechny");
         yield return ("Odesílání na pozadí", _interval?.SelectedItem?.ToString() ?? "—");
-        yield return ("Začátek evidence", "1. 1. 2027");
+        yield return ("Začátek evidence", KatalogParametru.DatumZahajeniText);
     }
 
     public (string? Radek, string? Chyba) Sestavit()

@@ -267,9 +267,10 @@ public sealed class ProvozSpojeni : IProvozSpojeni
         {
             var klic = navrzena.Fiskalni ? KlicRadaFiskalni : KlicRadaNefiskalni;
             kliceRad.Add(klic);
-            // The arguments 1, 999999 and 6 are passed to CiselnaRada as they stand for every
-            // proposed series.
-            zapis.CiselnaRada(klic, navrzena.Nazev, navrzena.Klic, null, 1, 999999, 6, null);
+            // Every proposed series gets the range and digit count of a series that CiselneRady
+            // creates.
+            zapis.CiselnaRada(klic, navrzena.Nazev, navrzena.Klic, null,
+                CiselneRady.PrvniCislo, CiselneRady.PosledniCislo, CiselneRady.PocetMist, null);
             _db.Zapisnik.Info("číselné řady",
                 $"při uložení vznikne {navrzena.Klic} ({navrzena.Nazev}) do {klic}");
         }

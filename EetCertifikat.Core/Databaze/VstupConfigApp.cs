@@ -1,6 +1,7 @@
 using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using EetCertifikat.Core.Nastaveni;
 
 namespace EetCertifikat.Core.Databaze;
 
@@ -50,8 +51,9 @@ public sealed class VstupConfigApp
     /// Dá do parametru číselnou řadu, ze které Lanrivan tasí čísla formuláře.
     /// </summary>
     public VstupConfigApp CiselnaRada(string doParametru, string nazev, string? klic = null,
-                                      int? masterid = null, int firstnr = 1, int maxnr = 999999,
-                                      int digits = 6, string? popis = null)
+                                      int? masterid = null, int firstnr = CiselneRady.PrvniCislo,
+                                      int maxnr = CiselneRady.PosledniCislo, int digits = CiselneRady.PocetMist,
+                                      string? popis = null)
     {
         Hlidat(doParametru);
         // Together with Hlidat, this blocks both orders: a sequence after a value, and a value

@@ -157,7 +157,7 @@ public static class ZkusebniOdeslani
 
         var ns = new System.Xml.XmlNamespaceManager(dok.NameTable);
         ns.AddNamespace("eet", UdajeTrzby.Jmenny);
-        ns.AddNamespace("soap", "http://schemas.xmlsoap.org/soap/envelope/");
+        ns.AddNamespace("soap", PodpisWsSecurity.Soap);
 
         var varovani = new List<string>();
         // Warnings are gathered first so they attach to both a confirmation and an error result.

@@ -45,9 +45,9 @@ public sealed class CiselneRady
     /// <summary>
     /// Rozsah nové řady: od 1 do 999999, šest míst.
     /// </summary>
-    private const int PrvniCislo = 1;
-    private const int PosledniCislo = 999999;
-    private const int PocetMist = 6;
+    internal const int PrvniCislo = 1;
+    internal const int PosledniCislo = 999999;
+    internal const int PocetMist = 6;
 
     /// <summary>
     /// Hinty, které <c>B_SEQUENCEInsert</c> vrací při obsazeném názvu nebo klíči –

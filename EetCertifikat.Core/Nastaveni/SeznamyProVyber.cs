@@ -84,7 +84,7 @@ public sealed class SeznamyProVyber
             order by NAME
             """,
             null, null,
-            new Dictionary<string, string> { ["tabulka"] = "SEPTIMAPP\\OTEVUCET" }),
+            new Dictionary<string, string> { ["tabulka"] = CiselneRady.TabulkaUctu }),
     };
 
     /// <summary>
