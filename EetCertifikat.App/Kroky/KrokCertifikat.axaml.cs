@@ -13,7 +13,7 @@ using EetCertifikat.Core.Zpravy;
 namespace EetCertifikat.App.Kroky;
 
 /// <summary>
-/// 1. krok: vybrat soubor .p12 a zadat heslo.
+/// Krok s certifikátem: vybrat soubor .p12 a zadat heslo.
 ///
 /// Načtení se provádí už tady, a ne až po klepnutí na <i> Dál</i>: uživatel tak hned
 /// uvidí u svého certifikátu, komu je vydán a kdy končí platnost, a rovnou mu
