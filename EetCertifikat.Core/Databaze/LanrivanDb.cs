@@ -44,7 +44,7 @@ public sealed class LanrivanDb : IAsyncDisposable
     /// </summary>
     /// <param name="libpqConnString">
     /// Libpq connection string, viz
-    /// <see cref="KonfiguraceRegistruSeptimu.LibpqConnectionString"/>.
+    /// <see cref="Provoz.ConnectionString"/>.
     /// </param>
     /// <param name="zapisnik">
     /// Zápisník běhu. Bez argumentu jde jen do paměti.
@@ -211,7 +211,7 @@ public sealed class LanrivanDb : IAsyncDisposable
             CommandTimeout = 60,  // sekundy pro dotazy
         };
 
-        foreach (var dvojice in Prostredi.Provoz.RozdelitPodleMezer(libpq))
+        foreach (var dvojice in Provoz.RozdelitPodleMezer(libpq))
         {
             var rovno = dvojice.IndexOf('=');
             // Pieces with no '=' or with '=' first have no key and are skipped.
